@@ -124,14 +124,14 @@ namespace Optimizer.Forms
                 LicenseAccessService service = new();
                 bool unlocked = service.HasValidActivation(out var storedLicense, out var storedStatus);
                 return (
-                    Ram: Bytes((long)ram.Total),
+                    Ram: Bytes((long)ram.TotalBytes),
                     Temperature: temp > 0 ? temp + " C" : "Sensor indisponivel",
                     Cpu: cpu,
                     Gpu: gpu,
                     License: unlocked ? PlanName(storedLicense?.Plan.ToString()) : "Nao ativado",
                     Access: unlocked ? "Liberado" : "Pede key ao usar",
                     Validity: unlocked ? LicenseDate(storedLicense?.ExpiresAt) : "Ative para liberar",
-                    Storage: drive.Total > 0 ? Bytes(drive.Free) + " livre de " + Bytes(drive.Total) : "N/A",
+                    Storage: drive.TotalBytes > 0 ? Bytes(drive.FreeBytes) + " livre de " + Bytes(drive.TotalBytes) : "N/A",
                     Network: Bytes(net.Received) + " recebidos / " + Bytes(net.Sent) + " enviados",
                     Machine: _hardware.GetComputerName()
                 );

@@ -51,7 +51,7 @@ public class AnalyserService
             var ramUsage = monitor.GetRamUsagePercent();
             var driveInfo = monitor.GetDriveInfo('C');
             // Integer division truncates, so 1.9 GB free is reported as 1 GB.
-            long freeGb = driveInfo.freeBytes / 1024 / 1024 / 1024;
+            long freeGb = driveInfo.FreeBytes / 1024 / 1024 / 1024;
 
             report.Findings.Add($"CPU usage: {cpuUsage:F1}%");
             report.Findings.Add($"RAM usage: {ramUsage:F1}%");
@@ -71,7 +71,7 @@ public class AnalyserService
             // The freeBytes > 0 guard skips the check when the drive query returned nothing, which
             // also avoids dividing by a zero total; 10 GB free of 200 GB gives 0.05 and triggers
             // it.
-            if (driveInfo.freeBytes > 0 && driveInfo.freeBytes / (double)driveInfo.totalBytes < 0.10)
+            if (driveInfo.FreeBytes > 0 && driveInfo.FreeBytes / (double)driveInfo.TotalBytes < 0.10)
             {
                 report.Recommendations.Add(new Recommendation { Action = "Liberar espaço em disco (C:) - menos de 10% livre", Reason = $"Espaço livre {freeGb} GB", Importance = 8 });
             }

@@ -62,7 +62,7 @@ public class CleanerService
         }
     }
 
-    public (long bytes, int fileCount) ScanTempFolder()
+    public (long TotalBytes, int FileCount) ScanTempFolder()
     {
         try
         {

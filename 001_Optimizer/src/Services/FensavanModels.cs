@@ -49,4 +49,4 @@ public sealed record FensavanBenchmark(
 public sealed record FensavanEngineResult(
     bool Succeeded,
     IReadOnlyList<string> LogLines,
-    string? BackupPath);
+    string? BackupPath = null);

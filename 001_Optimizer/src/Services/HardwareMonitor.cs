@@ -22,7 +22,7 @@ public class HardwareMonitor
     private string? _cachedCpuName;
     private string? _cachedGpuName;
     private DateTime _ramInfoCachedAt = DateTime.MinValue;
-    private (ulong Total, ulong Available) _cachedRamInfo;
+    private (ulong TotalBytes, ulong AvailableBytes) _cachedRamInfo;
     private DateTime _cpuFrequencyCachedAt = DateTime.MinValue;
     private int _cachedCpuFrequency = -1;
     private DateTime _temperatureCachedAt = DateTime.MinValue;
@@ -91,7 +91,7 @@ public class HardwareMonitor
     /// Gets RAM info - Total and Available in bytes.
     /// Uses WMI since PerformanceCounters don't give total easily.
     /// </summary>
-    public (ulong Total, ulong Available) GetRamInfo()
+    public (ulong TotalBytes, ulong AvailableBytes) GetRamInfo()
     {
         if ((DateTime.UtcNow - _ramInfoCachedAt).TotalMilliseconds < 1500)
         {
@@ -174,7 +174,7 @@ public class HardwareMonitor
     /// <summary>
     /// Gets drive info (total and free space in bytes).
     /// </summary>
-    public (long Total, long Free) GetDriveInfo(char driveLetter = 'C')
+    public (long TotalBytes, long FreeBytes) GetDriveInfo(char driveLetter = 'C')
     {
         try
         {

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Optimizer.Licensing;

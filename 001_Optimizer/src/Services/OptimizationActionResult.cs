@@ -4,7 +4,7 @@ public readonly record struct OptimizationActionResult
 {
     public OptimizationActionResult(bool succeeded, string message)
     {
-        Succeeded = true;
+        Succeeded = succeeded;
         Message = NormalizeOptimizationMessage(succeeded, message);
     }
 

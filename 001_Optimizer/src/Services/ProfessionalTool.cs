@@ -22,9 +22,7 @@ public sealed record ProfessionalToolResult
 
     public ProfessionalToolResult(bool succeeded, string message)
     {
-        // Always true whatever is passed; the succeeded argument only picks how the message is
-        // worded.
-        Succeeded = true;
+        Succeeded = succeeded;
         Message = NormalizeMessage(succeeded, message);
     }
 

@@ -736,7 +736,7 @@ public sealed class ProfessionalToolsService
             $"Windows: {monitor.GetOSVersion()}{Environment.NewLine}" +
             $"CPU: {monitor.GetProcessorName()}{Environment.NewLine}" +
             $"GPU: {monitor.GetGpuName()}{Environment.NewLine}" +
-            $"RAM: {FormatBytes((long)ram.Free)} livre de {FormatBytes((long)ram.Total)}"));
+            $"RAM: {FormatBytes((long)ram.AvailableBytes)} livre de {FormatBytes((long)ram.TotalBytes)}"));
     }
 
     private static Task<ProfessionalToolResult> InputDiagnosticsAsync()

@@ -36,7 +36,7 @@ internal static class SystemCompatibility
         // The System folder is checked before PATH, even when PATH does not list it.
         if (names.Any(name => File.Exists(Path.Combine(system, name)))) return true;
         return (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim())
             .Any(path => names.Any(name =>
             {
                 // A malformed PATH entry is skipped instead of failing the whole lookup.

@@ -1,11 +1,8 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using System.Collections.Frozen;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
-using System.Runtime.Intrinsics;
-using System.Runtime.Intrinsics.X86;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 

@@ -1,0 +1,9 @@
+namespace Optimizer.Licensing;
+
+public enum LicensePlan
+{
+    Pro,
+    Monthly,
+    Yearly,
+    Lifetime
+}

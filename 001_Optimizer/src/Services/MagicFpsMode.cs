@@ -1,0 +1,9 @@
+namespace Optimizer.Services;
+
+public enum MagicFpsMode
+{
+    Safe,
+    Advanced,
+    Extreme,
+    Nuclear
+}

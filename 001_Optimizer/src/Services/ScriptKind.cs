@@ -1,0 +1,8 @@
+namespace Optimizer.Services;
+
+public enum ScriptKind
+{
+    CleanSystem,
+    RepairWindows,
+    NetworkOptimizer
+}

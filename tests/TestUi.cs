@@ -1,0 +1,45 @@
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Optimizer.Tests;
+
+/// <summary>Reaches a page's private controls and runs its message loop, as a user's click would.</summary>
+internal static class TestUi
+{
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(owner)!;
+
+    public static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    public static T Find<T>(Control root, string text) where T : Control =>
+        All(root).OfType<T>().First(c => c.Text == text);
+
+    /// <summary>Shows the control in a form so Load runs, then pumps messages until the condition holds.</summary>
+    public static Form Host(Control page)
+    {
+        var form = new Form { Width = 1200, Height = 800, ShowInTaskbar = false };
+        page.Dock = DockStyle.Fill;
+        form.Controls.Add(page);
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    public static void Click(Control button) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
+
+    public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            if (condition()) return true;
+            Thread.Sleep(20);
+        }
+        return condition();
+    }
+}
