@@ -42,4 +42,36 @@ internal static class TestUi
         }
         return condition();
     }
+
+    /// <summary>
+    /// Answers every modal dialog (MessageBox included) that opens while the result is alive by
+    /// clicking its button whose DialogResult matches; the dialogs' titles and texts are kept in Seen.
+    /// </summary>
+    public static DialogAnswerer Answer(DialogResult answer) => new(answer);
+
+    public sealed class DialogAnswerer : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
+        public List<string> Seen { get; } = [];
+
+        public DialogAnswerer(DialogResult answer)
+        {
+            _timer.Tick += (_, _) =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    Seen.Add(form.Text + ": " + string.Join(" ", All(form).OfType<Label>().Select(l => l.Text).Concat(AllText(form))));
+                    var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == answer);
+                    if (button is not null) button.PerformClick();
+                    else { form.DialogResult = answer; form.Close(); }
+                }
+            };
+            _timer.Start();
+        }
+
+        private static IEnumerable<string> AllText(Form form) =>
+            form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) is string text ? [text] : [];
+
+        public void Dispose() => _timer.Dispose();
+    }
 }
