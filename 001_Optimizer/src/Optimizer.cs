@@ -14,10 +14,9 @@ using System.Net.NetworkInformation;
 using Microsoft.Win32;
 namespace Optimizer
 {
-    internal static class Program
+    internal static partial class Program
     {
-        [STAThread]
-        static void Main()
+        private static void RunApplication()
         {
             ApplicationConfiguration.Initialize();
             Utils.Logger.Log("Application starting");

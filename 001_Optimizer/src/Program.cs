@@ -6,7 +6,7 @@ using System.Security.Principal;
 
 namespace Optimizer;
 
-static class Program
+static partial class Program
 {
     [STAThread]
     static void Main(string[] args)
@@ -54,8 +54,7 @@ static class Program
             }
         }
 
-        ApplicationConfiguration.Initialize();
-        Application.Run(new MainForm());
+        RunApplication();
     }
 
     private static bool IsAdmin()

@@ -398,7 +398,7 @@ public class MainForm : Form
 
     private void ShowTools()
     {
-        ShowCachedPage("Ferramentas", () => new AdvancedTweaksForm());
+        ShowCachedPage("Ferramentas", () => new ControlsForm());
     }
 
     /// <summary>
@@ -557,7 +557,7 @@ public class MainForm : Form
 
     private void ShowOptimizer()
     {
-        ShowCachedPage("Optimizer", () => new SmartOptimizationForm());
+        ShowCachedPage("Optimizer", () => new SmartGoalForm("smart.everything", "Optimizer"));
     }
 
     private void ShowMagicFpsEngine()
@@ -572,7 +572,7 @@ public class MainForm : Form
 
     private void ShowWindowsOptimization()
     {
-        ShowCachedPage("Windows Optimization", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("Windows Optimization", () => new ProfessionalToolsForm(
             "Windows Optimization",
             "Ajustes profissionais e seguros de Windows, energia, limpeza e reparo.",
             "Windows", "Power", "Cleaning", "Ferramentas"));
@@ -585,7 +585,7 @@ public class MainForm : Form
 
     private void ShowGpu()
     {
-        ShowCachedPage("GPU", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("GPU", () => new ProfessionalToolsForm(
             "GPU",
             "Scheduler, drivers e caches graficos compativeis com o hardware.",
             "GPU"));
@@ -593,7 +593,7 @@ public class MainForm : Form
 
     private void ShowCpu()
     {
-        ShowCachedPage("CPU", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("CPU", () => new ProfessionalToolsForm(
             "CPU",
             "Energia, scheduler, foreground boost e estabilidade de processamento.",
             "CPU"));
@@ -601,7 +601,7 @@ public class MainForm : Form
 
     private void ShowRam()
     {
-        ShowCachedPage("RAM", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("RAM", () => new ProfessionalToolsForm(
             "RAM",
             "Memoria, page file, compressao e limpeza segura.",
             "Memory"));
@@ -609,7 +609,7 @@ public class MainForm : Form
 
     private void ShowMouse()
     {
-        ShowCachedPage("Mouse", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("Mouse", () => new ProfessionalToolsForm(
             "Mouse",
             "Diagnostico e otimizacao de entrada sem automacao insegura.",
             "Mouse", "Gaming"));
@@ -617,7 +617,7 @@ public class MainForm : Form
 
     private void ShowNetwork()
     {
-        ShowCachedPage("Rede", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("Rede", () => new ProfessionalToolsForm(
             "Rede",
             "Baixa latencia, DNS, TCP, Winsock, MTU e testes.",
             "Network"));
@@ -649,7 +649,7 @@ public class MainForm : Form
 
     private void ShowHardware()
     {
-        ShowCachedPage("Hardware", () => new PremiumToolsCategoryForm(
+        ShowCachedPage("Hardware", () => new ProfessionalToolsForm(
             "Performance Tweaks",
             "Hardware, scheduler, power, GPU cache, memoria e limpeza gamer.",
             "Gaming", "GPU", "CPU", "Memory", "Power", "Cleaning"));
@@ -699,35 +699,35 @@ public class MainForm : Form
         // diagonally.
         if (left && top)
         {
-            m.Result = HtTopLeft;
+            m.Result = (IntPtr)HtTopLeft;
         }
         else if (right && top)
         {
-            m.Result = HtTopRight;
+            m.Result = (IntPtr)HtTopRight;
         }
         else if (left && bottom)
         {
-            m.Result = HtBottomLeft;
+            m.Result = (IntPtr)HtBottomLeft;
         }
         else if (right && bottom)
         {
-            m.Result = HtBottomRight;
+            m.Result = (IntPtr)HtBottomRight;
         }
         else if (left)
         {
-            m.Result = HtLeft;
+            m.Result = (IntPtr)HtLeft;
         }
         else if (right)
         {
-            m.Result = HtRight;
+            m.Result = (IntPtr)HtRight;
         }
         else if (top)
         {
-            m.Result = HtTop;
+            m.Result = (IntPtr)HtTop;
         }
         else if (bottom)
         {
-            m.Result = HtBottom;
+            m.Result = (IntPtr)HtBottom;
         }
     }
 

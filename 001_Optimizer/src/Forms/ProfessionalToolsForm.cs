@@ -18,10 +18,20 @@ public sealed class ProfessionalToolsForm : UserControl
     private readonly RoundedButton _restore;
     private readonly ProfessionalToolsService _service = new();
     private readonly ToolStateService _state = new();
+    private readonly string[] _categoryFilter;
     private ProfessionalTool[] _allTools = Array.Empty<ProfessionalTool>();
 
     public ProfessionalToolsForm()
+        : this("Ferramentas Profissionais", "Funcoes profissionais reais, sem duplicar comandos, registros, planos ou limpadores.")
     {
+    }
+
+    /// <summary>
+    /// Shows only the tools whose Category contains one of the given names; with none, every category.
+    /// </summary>
+    public ProfessionalToolsForm(string title, string subtitle, params string[] categories)
+    {
+        _categoryFilter = categories;
         Dock = DockStyle.Fill;
         BackColor = FensavanTheme.Background;
         Padding = new Padding(24, 14, 30, 24);
@@ -36,7 +46,7 @@ public sealed class ProfessionalToolsForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 26));
         Controls.Add(layout);
-        layout.Controls.Add(CreateHeader(), 0, 0);
+        layout.Controls.Add(CreateHeader(title, subtitle), 0, 0);
 
         var body = new TableLayoutPanel
         {
@@ -105,13 +115,13 @@ public sealed class ProfessionalToolsForm : UserControl
         Load += async (_, _) => await LoadCatalogAsync();
     }
 
-    private static Control CreateHeader()
+    private static Control CreateHeader(string title, string subtitle)
     {
         var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = FensavanTheme.Background };
         header.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
         header.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        header.Controls.Add(new Label { Text = "Ferramentas Profissionais", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Funcoes profissionais reais, sem duplicar comandos, registros, planos ou limpadores.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
+        header.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+        header.Controls.Add(new Label { Text = subtitle, Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
         return header;
     }
 
@@ -137,7 +147,7 @@ public sealed class ProfessionalToolsForm : UserControl
         _progress.Value = 20;
         // Incompatible tools are dropped once, off the UI thread. The rest are sorted by category
         // and then by name, so the category list below comes out in alphabetical order.
-        var tools = await Task.Run(() => _service.GetTools().Where(t => _service.IsCompatible(t, out _)).OrderBy(t => t.Category).ThenBy(t => t.Name).ToArray());
+        var tools = await Task.Run(() => _service.GetTools().Where(t => InCategories(t) && _service.IsCompatible(t, out _)).OrderBy(t => t.Category).ThenBy(t => t.Name).ToArray());
         // Leaves before touching controls if the screen was disposed during the background load.
         if (IsDisposed || Disposing) return;
         _allTools = tools;
@@ -151,6 +161,8 @@ public sealed class ProfessionalToolsForm : UserControl
         _progress.Caption = "Pronto";
         _progress.Value = 100;
     }
+
+    private bool InCategories(ProfessionalTool tool) => _categoryFilter.Length == 0 || _categoryFilter.Any(tool.Category.Contains);
 
     private void LoadTools()
     {
