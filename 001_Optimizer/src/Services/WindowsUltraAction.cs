@@ -1,0 +1,7 @@
+namespace Optimizer.Services;
+
+public enum WindowsUltraAction
+{
+    Analyze,
+    Optimize
+}
