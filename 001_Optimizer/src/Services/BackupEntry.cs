@@ -1,0 +1,3 @@
+namespace Optimizer.Services;
+
+public sealed record BackupEntry(string Name, DateTime Date, long Size, string Path);
