@@ -17,13 +17,13 @@ static class Program
         {
             new AppCatalogService().LoadDefault();
             new RegistryService().IsKeyExists(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-            var perf = new PerformanceService();
-            perf.ReadCpu(); perf.ReadMemory(); perf.ReadDisk();
+            var hw = HardwareMonitor.Instance;
+            hw.GetCpuUsagePercent(); hw.GetRamUsagePercent(); hw.GetDriveInfo();
             new WindowsFeaturesService().List();
             new TelemetryService().GetPrivacyStates();
             new BackupService().List();
             new HistoryService().GetAll();
-            SystemInfoService.GetOsName();
+            hw.GetOSVersion();
             _ = new OllamaService().IsRunning();
             return;
         }

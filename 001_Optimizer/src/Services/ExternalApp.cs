@@ -1,0 +1,3 @@
+namespace Optimizer.Services;
+
+public sealed record ExternalApp(string Name, string Category, string WingetId, string Site);
