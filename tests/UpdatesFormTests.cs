@@ -15,7 +15,8 @@ public class UpdatesFormTests
         var page = new UpdatesForm();
         using var host = TestUi.Host(page);
         var package = TestUi.Field<Label>(page, "_package");
-        Assert.Equal(Application.ProductVersion, TestUi.Field<Label>(page, "_version").Text);
+        var version = typeof(UpdatesForm).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false).Cast<System.Reflection.AssemblyInformationalVersionAttribute>().Single().InformationalVersion;
+        Assert.Equal(version, TestUi.Field<Label>(page, "_version").Text);
         Assert.True(TestUi.WaitUntil(() => package.Text.StartsWith("Modo desenvolvimento")));
 
         File.WriteAllBytes(release, new byte[8]);
