@@ -109,6 +109,8 @@ public sealed class OptimizationServiceTests : IDisposable
     [Fact]
     public void SmartGoalForm_InputLag_RunsApplyToItsReport()
     {
+        var backups = Directory.CreateDirectory(Path.Combine(AppDir, "backups", "smart"));
+        var kept = backups.GetFiles().Select(f => f.Name).ToList();
         var page = new SmartGoalForm("smart.input-lag", "Input Lag");
         using var host = TestUi.Host(page);
         var button = TestUi.Find<RoundedButton>(page, "APLICAR REMOVE INPUT LAG");
@@ -118,6 +120,7 @@ public sealed class OptimizationServiceTests : IDisposable
         Assert.True(TestUi.WaitUntil(() => button.Text == "CONCLUIDO"));
         Assert.Equal("Finalizado com ajustes compativeis.", TestUi.Field<Label>(page, "_status").Text);
         Assert.Equal("Base de FPS", new HistoryService().GetAll().Last().Action);
+        foreach (var file in backups.GetFiles().Where(f => !kept.Contains(f.Name))) file.Delete();
     }
 
     [Fact]

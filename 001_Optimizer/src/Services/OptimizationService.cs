@@ -112,7 +112,7 @@ public sealed class OptimizationService
         ["OneDrive", "PhoneExperienceHost", "YourPhone", "Widgets", "WidgetService", "GameBar", "GameBarFTServer", "MicrosoftEdgeUpdate", "GoogleUpdate", "AdobeARM", "jusched"];
     private static readonly string[] Browsers = ["chrome", "msedge", "firefox", "opera", "brave"];
     private static readonly string[] Games =
-        ["cs2", "valorant", "FortniteClient-Win64-Shipping", "GTA5", "FiveM", "r5apex", "RocketLeague", "League of Legends", "dota2", "Overwatch"];
+        ["cs2", "VALORANT-Win64-Shipping", "FortniteClient-Win64-Shipping", "GTA5", "FiveM", "r5apex", "RocketLeague", "League of Legends", "dota2", "Overwatch"];
 
     // Power plans.
     public bool SetHighPerformancePowerPlan() => Act("Plano Alto Desempenho", () => ActivateScheme("Plano Alto Desempenho", HighPerformanceScheme)).Succeeded;
@@ -136,13 +136,13 @@ public sealed class OptimizationService
     }, quiet: true);
 
     public void SetDetectedGamesHighPriority() => Act("Prioridade alta para jogos", () =>
-        Passed("Prioridade alta para jogos", ProcessPass(Games, p => SetPriority(p, ProcessPriorityClass.High))), quiet: true);
+        PassResult("Prioridade alta para jogos", ProcessPass(Games, p => SetPriority(p, ProcessPriorityClass.High))), quiet: true);
 
     public void StopGamingBackgroundProcesses() => Act("Apps de fundo encerrados", () =>
-        Passed("Apps de fundo encerrados", ProcessPass(BackgroundApps, Stop)), quiet: true);
+        PassResult("Apps de fundo encerrados", ProcessPass(BackgroundApps, Stop)), quiet: true);
 
     public void ApplyCompetitiveRuntimeBoost() => Act("Boost competitivo", () =>
-        Passed("Boost competitivo", ProcessPass([.. Browsers, .. BackgroundApps], p => SetPriority(p, ProcessPriorityClass.BelowNormal))), quiet: true);
+        PassResult("Boost competitivo", ProcessPass([.. Browsers, .. BackgroundApps], p => SetPriority(p, ProcessPriorityClass.BelowNormal))), quiet: true);
 
     public GameModeResult SetGameModeEnabled(bool enabled)
     {
@@ -150,8 +150,7 @@ public sealed class OptimizationService
         var result = new GameModeResult { Message = SystemCompatibility.CompatibleSkip(subject) };
         Act(subject, () =>
         {
-            var value = enabled ? 1 : 0;
-            result.WindowsGameModeChanged = Write([D(Hkcu, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", value), D(Hkcu, @"Software\Microsoft\GameBar", "AllowAutoGameMode", value)]).Done > 0;
+            result.WindowsGameModeChanged = Write(GameMode(enabled ? 1 : 0)).Done > 0;
             result.PowerPlanChanged = enabled
                 ? SetUltimatePerformancePowerPlan() || SetHighPerformancePowerPlan()
                 : SetBalancedPowerPlan();
@@ -171,7 +170,7 @@ public sealed class OptimizationService
             foreach (var (name, step) in new (string, Func<OptimizationActionResult>)[]
             {
                 ("Ponto de restauracao", CreateRestorePoint),
-                ("Plano de energia", UltimatePlan),
+                ("Plano de energia", () => UltimatePlan() is { Succeeded: true } ultimate ? ultimate : ActivateScheme("Plano Alto Desempenho", HighPerformanceScheme)),
                 ("Base de FPS", ApplyFpsFoundationPreset),
                 ("Game DVR e tela cheia", DisableGameDvrAndFullscreenOptimizations),
                 ("Agendamento de GPU", EnableHardwareGpuScheduling),
@@ -367,12 +366,12 @@ public sealed class OptimizationService
     ]);
 
     /// <summary>
-    /// Optional services go to manual start (they still start when something needs them); only
-    /// the retail demo service is disabled.
+    /// Optional services that start with Windows (maps, prefetch, compatibility assistant, link
+    /// tracking) go to manual start; only the retail demo service is disabled.
     /// </summary>
     public OptimizationActionResult OptimizeWindowsServicesForGaming() => Apply("Servicos para jogos", commands:
     [
-        .. new[] { "MapsBroker", "WerSvc", "dmwappushservice", "Fax" }.Select(s => Cmd("sc.exe", $"config {s} start= demand")),
+        .. new[] { "MapsBroker", "SysMain", "PcaSvc", "TrkWks" }.Select(s => Cmd("sc.exe", $"config {s} start= demand")),
         Cmd("sc.exe", "config RetailDemo start= disabled")
     ]);
 
@@ -532,7 +531,7 @@ public sealed class OptimizationService
 
     private static IEnumerable<string> CommonStartupApps()
     {
-        string[] common = ["OneDrive", "Spotify", "Skype", "com.squirrel.Teams.Teams", "MicrosoftEdgeAutoLaunch", "CCleaner", "Cortana"];
+        string[] common = ["OneDrive", "Spotify", "Skype", "com.squirrel.Teams.Teams", "MicrosoftEdgeAutoLaunch", "CCleaner"];
         try
         {
             using var run = Hkcu.OpenSubKey(RunKey);
@@ -597,9 +596,13 @@ public sealed class OptimizationService
     {
         var (ok, output) = Run(Cmd("driverquery.exe", "/v /fo csv", 60));
         if (!ok) return (0, 1);
-        Directory.CreateDirectory(ReportDir);
-        File.WriteAllText(Path.Combine(ReportDir, $"drivers_{DateTime.Now:yyyyMMdd_HHmmss}.csv"), output);
-        return (1, 0);
+        try
+        {
+            Directory.CreateDirectory(ReportDir);
+            File.WriteAllText(Path.Combine(ReportDir, $"drivers_{DateTime.Now:yyyyMMdd_HHmmss}.csv"), output);
+            return (1, 0);
+        }
+        catch (Exception ex) { Logger.Log(ex); return (0, 1); }
     }
 
     // Power plans.
@@ -650,7 +653,7 @@ public sealed class OptimizationService
         return changed;
     }
 
-    private static OptimizationActionResult Passed(string action, int count) =>
+    private static OptimizationActionResult PassResult(string action, int count) =>
         new(count > 0, count > 0 ? $"{action}: {count} processo(s)." : SystemCompatibility.CompatibleSkip(action + ": nenhum processo elegivel."));
 
     /// <summary>
@@ -689,11 +692,18 @@ public sealed class OptimizationService
             Path.Combine(Path.GetDirectoryName(local) ?? local, "LocalLow", "Intel", "ShaderCache")
         ];
         int deleted = 0, locked = 0;
-        foreach (var file in folders.Where(Directory.Exists).SelectMany(f => Directory.EnumerateFiles(f, "*", SearchOption.AllDirectories)))
+        foreach (var folder in folders.Where(Directory.Exists))
         {
-            // Files a running game holds open stay; the driver rebuilds the rest on demand.
-            try { File.Delete(file); deleted++; }
-            catch { locked++; }
+            try
+            {
+                foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+                {
+                    // Files a running game holds open stay; the driver rebuilds the rest on demand.
+                    try { File.Delete(file); deleted++; }
+                    catch { locked++; }
+                }
+            }
+            catch (Exception ex) { Logger.Log(ex); locked++; }
         }
         return (deleted, locked);
     }
