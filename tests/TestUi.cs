@@ -20,6 +20,7 @@ internal static class TestUi
     /// <summary>Shows the control in a form so Load runs, then pumps messages until the condition holds.</summary>
     public static Form Host(Control page)
     {
+        UsePump();
         var form = new Form { Width = 1200, Height = 800, ShowInTaskbar = false };
         page.Dock = DockStyle.Fill;
         form.Controls.Add(page);
@@ -28,8 +29,33 @@ internal static class TestUi
         return form;
     }
 
-    public static void Click(Control button) =>
+    public static void Click(Control button)
+    {
+        UsePump();
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
+    }
+
+    /// <summary>
+    /// In place of xunit's context: the page's awaits resume on this thread while WaitUntil pumps,
+    /// as they do on the app's UI thread.
+    /// </summary>
+    private static void UsePump()
+    {
+        ThreadPool.SetMinThreads(64, 64);
+        if (SynchronizationContext.Current is not Pump) SynchronizationContext.SetSynchronizationContext(new Pump());
+    }
+
+    private sealed class Pump : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+
+        public void Drain()
+        {
+            while (_queue.TryDequeue(out var work)) work.Callback(work.State);
+        }
+    }
 
     public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000)
     {
@@ -37,6 +63,7 @@ internal static class TestUi
         while (DateTime.UtcNow < deadline)
         {
             Application.DoEvents();
+            (SynchronizationContext.Current as Pump)?.Drain();
             if (condition()) return true;
             Thread.Sleep(20);
         }
