@@ -50,12 +50,12 @@ public sealed class BackupCenterForm : UserControl
         _list.Columns.Add("Data", 130);
         _list.Columns.Add("Tamanho", 90);
         _list.Columns.Add("Caminho", 520);
-        layout.Controls.Add(PanelFrame("Backups", _list), 0, 1);
+        layout.Controls.Add(FensavanTheme.Frame("Backups", _list), 0, 1);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 6, 0, 4) };
-        _refresh = Button("ATUALIZAR");
-        var open = Button("ABRIR PASTA");
-        _restore = Button("RESTAURAR TUDO");
+        _refresh = FensavanTheme.ActionButton("ATUALIZAR");
+        var open = FensavanTheme.ActionButton("ABRIR PASTA");
+        _restore = FensavanTheme.ActionButton("RESTAURAR TUDO");
         actions.Controls.Add(_refresh);
         actions.Controls.Add(open);
         actions.Controls.Add(_restore);
@@ -125,31 +125,4 @@ public sealed class BackupCenterForm : UserControl
 
     private void Append(string text) { if (IsDisposed || Disposing || _log.IsDisposed) return; _log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}{Environment.NewLine}"); }
 
-    private static Panel PanelFrame(string title, Control content)
-    {
-        var font = FensavanTheme.FontBody(8.3f, FontStyle.Bold);
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = FensavanTheme.Background, Margin = new Padding(0, 0, 0, 8) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, font, new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
-        };
-        panel.Controls.Add(content);
-        return panel;
-    }
-
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }

@@ -42,8 +42,8 @@ public sealed class ExternalAppsForm : UserControl
         root.Controls.Add(Card(_apps), 0, 2);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, Padding = new Padding(0, 6, 0, 4) };
-        _install = Button("INSTALAR");
-        var site = Button("ABRIR SITE");
+        _install = FensavanTheme.ActionButton("INSTALAR");
+        var site = FensavanTheme.ActionButton("ABRIR SITE");
         actions.Controls.Add(_install);
         actions.Controls.Add(site);
         root.Controls.Add(actions, 0, 3);
@@ -95,17 +95,4 @@ public sealed class ExternalAppsForm : UserControl
         return panel;
     }
 
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }

@@ -56,7 +56,7 @@ public sealed class MonitorForm : UserControl
         layout.Controls.Add(cards, 0, 1);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 6, 0, 4) };
-        _toggle = Button("INICIAR MONITOR");
+        _toggle = FensavanTheme.ActionButton("INICIAR MONITOR");
         _toggle.Clicked += (_, _) => SetRunning(!_running);
         actions.Controls.Add(_toggle);
         actions.Controls.Add(ActionButton("ANALISAR", "Analise do sistema", () => FormatAnalysis(new AnalyserService().Analyze())));
@@ -117,7 +117,7 @@ public sealed class MonitorForm : UserControl
 
     private RoundedButton ActionButton(string text, string title, Func<string> work)
     {
-        var button = Button(text);
+        var button = FensavanTheme.ActionButton(text);
         button.Clicked += (_, _) => UiTask.FireAndForget(() => RunAsync(button, title, work), button);
         return button;
     }
@@ -197,17 +197,4 @@ public sealed class MonitorForm : UserControl
         return panel;
     }
 
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }

@@ -47,7 +47,7 @@ public sealed class ProTweaksForm : UserControl
         _tweaks.Columns.Add("Descricao", 520);
         foreach (var t in _registry.GetTweaks())
             _tweaks.Items.Add(new ListViewItem([t.Name, t.Category, t.Risk, t.Description]) { Tag = t });
-        body.Controls.Add(PanelFrame("Tweaks de registro", _tweaks), 0, 0);
+        body.Controls.Add(FensavanTheme.Frame("Tweaks de registro", _tweaks), 0, 0);
 
         var tools = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true };
         void Maintenance(string text, Func<Task<MaintenanceResult>> work) => Add(tools, text, async () => Report(text, await Task.Run(work)));
@@ -65,12 +65,12 @@ public sealed class ProTweaksForm : UserControl
         // confirm like APLICAR does.
         void Script(string text, ScriptKind kind) => Add(tools, text, async () =>
         {
-            if (Confirmed($"Executar o script {text}?")) Report(text, await Task.Run(() => _scripts.RunScriptAsync(kind)));
+            if (UiTask.ConfirmRisky($"Executar o script {text}?")) Report(text, await Task.Run(() => _scripts.RunScriptAsync(kind)));
         });
         Script("CLEAN SYSTEM", ScriptKind.CleanSystem);
         Script("REPAIR WINDOWS", ScriptKind.RepairWindows);
         Script("NETWORK OPTIMIZER", ScriptKind.NetworkOptimizer);
-        body.Controls.Add(PanelFrame("Manutencao e scripts", tools), 1, 0);
+        body.Controls.Add(FensavanTheme.Frame("Manutencao e scripts", tools), 1, 0);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = FensavanTheme.Background, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 6, 0, 4) };
         Add(actions, "APLICAR", ApplyAsync);
@@ -87,13 +87,13 @@ public sealed class ProTweaksForm : UserControl
         layout.Controls.Add(actions, 0, 2);
 
         _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = FensavanTheme.Field, ForeColor = Color.FromArgb(220, 235, 242), Font = new Font("Segoe UI Semilight", 8.8f) };
-        layout.Controls.Add(PanelFrame("Log", _log), 0, 3);
+        layout.Controls.Add(FensavanTheme.Frame("Log", _log), 0, 3);
     }
 
     private async Task ApplyAsync()
     {
         if (Selected("aplicar") is not { } tweak) return;
-        if (!Confirmed($"Aplicar \"{tweak.Name}\" (risco {tweak.Risk})? Um backup do registro e criado antes.")) return;
+        if (!UiTask.ConfirmRisky($"Aplicar \"{tweak.Name}\" (risco {tweak.Risk})? Um backup do registro e criado antes.")) return;
         Report(tweak.Name, await Task.Run(() => _registry.Apply(tweak.Id)));
     }
 
@@ -105,20 +105,6 @@ public sealed class ProTweaksForm : UserControl
         header.Controls.Add(new Label { Text = "Pro Tweaks", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
         header.Controls.Add(new Label { Text = "Tweaks de registro com backup, manutencao do sistema e scripts. Cada resultado fica no log.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
         return header;
-    }
-
-    private static Panel PanelFrame(string title, Control content)
-    {
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = FensavanTheme.Background, Margin = new Padding(0, 0, 10, 0) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, FensavanTheme.FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
-        };
-        content.BackColor = FensavanTheme.Field;
-        panel.Controls.Add(content);
-        return panel;
     }
 
     /// <summary>
@@ -146,10 +132,6 @@ public sealed class ProTweaksForm : UserControl
     /// <summary>
     /// The setting is read on each click, so a change made in Configuracoes applies at once.
     /// </summary>
-    private static bool Confirmed(string question) =>
-        !new AppSettingsService().Load().ConfirmRiskyOptimizations
-        || MessageBox.Show(question, "Confirmar", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
-
     private void Report(string title, TweakActionResult result) => Report(title, result.Message, result.Path);
     private void Report(string title, MaintenanceResult result) => Report(title, result.Output, result.Path);
     private void Report(string title, ScriptRunResult result) => Report(title, result.Output, result.Path);
@@ -163,17 +145,11 @@ public sealed class ProTweaksForm : UserControl
 
     private void Append(string text) { if (IsDisposed || Disposing || _log.IsDisposed) return; try { _log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}{Environment.NewLine}"); } catch (ObjectDisposedException) { } }
 
-    private static RoundedButton Button(string text) => new()
+    private static RoundedButton Button(string text)
     {
-        Text = text,
-        Width = 146,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 8, 8)
-    };
+        var button = FensavanTheme.ActionButton(text);
+        button.Width = 146;
+        button.Margin = new Padding(0, 0, 8, 8);
+        return button;
+    }
 }

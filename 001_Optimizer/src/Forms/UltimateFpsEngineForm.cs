@@ -51,7 +51,7 @@ public sealed class UltimateFpsEngineForm : UserControl
         _mode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = FensavanTheme.Field, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontBody(9f), Width = 220, Margin = new Padding(0, 4, 10, 0) };
         foreach (MagicFpsMode mode in Enum.GetValues(typeof(MagicFpsMode))) _mode.Items.Add(UltimateFpsEngineService.MagicModeName(mode));
         _mode.SelectedIndex = 0;
-        _activate = Button("ATIVAR");
+        _activate = FensavanTheme.ActionButton("ATIVAR");
         _status = new Label { Dock = DockStyle.Bottom, Height = 26, Text = "Escolha o modo e ative o Magic FPS Engine.", ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, BackColor = FensavanTheme.Field };
         var modeRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, BackColor = FensavanTheme.Field, WrapContents = false };
         modeRow.Controls.Add(_mode);
@@ -59,7 +59,7 @@ public sealed class UltimateFpsEngineForm : UserControl
         var modeBox = new Panel { Dock = DockStyle.Fill, BackColor = FensavanTheme.Field };
         modeBox.Controls.Add(modeRow);
         modeBox.Controls.Add(_status);
-        layout.Controls.Add(PanelFrame("Modo", modeBox), 0, 1);
+        layout.Controls.Add(FensavanTheme.Frame("Modo", modeBox), 0, 1);
 
         _modules = new ListView { Dock = DockStyle.Fill, View = View.Details, MultiSelect = false };
         FensavanTheme.StyleListView(_modules);
@@ -72,12 +72,12 @@ public sealed class UltimateFpsEngineForm : UserControl
             _modules.Items.Add(item);
         }
         _modules.SelectedIndexChanged += (_, _) => UpdateButtons();
-        layout.Controls.Add(PanelFrame("Modulos", _modules), 0, 2);
+        layout.Controls.Add(FensavanTheme.Frame("Modulos", _modules), 0, 2);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, WrapContents = true, Padding = new Padding(0, 6, 0, 4) };
-        _analyze = Button("ANALISAR");
-        _apply = Button("APLICAR");
-        _restore = Button("RESTAURAR");
+        _analyze = FensavanTheme.ActionButton("ANALISAR");
+        _apply = FensavanTheme.ActionButton("APLICAR");
+        _restore = FensavanTheme.ActionButton("RESTAURAR");
         actions.Controls.AddRange(new Control[] { _analyze, _apply, _restore });
         layout.Controls.Add(actions, 0, 3);
 
@@ -86,7 +86,7 @@ public sealed class UltimateFpsEngineForm : UserControl
 
         _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         FensavanTheme.StyleTextBox(_log);
-        layout.Controls.Add(PanelFrame("Log", _log), 0, 5);
+        layout.Controls.Add(FensavanTheme.Frame("Log", _log), 0, 5);
 
         _activate.Clicked += (_, _) => UiTask.FireAndForget(ActivateAsync, _activate);
         _analyze.Clicked += (_, _) => UiTask.FireAndForget(() => RunModuleAsync("ANALISAR", m => m.Analyze), _analyze);
@@ -99,7 +99,7 @@ public sealed class UltimateFpsEngineForm : UserControl
     {
         var mode = (MagicFpsMode)_mode.SelectedIndex;
         var name = UltimateFpsEngineService.MagicModeName(mode);
-        if (_busy || !Confirm("Ativar " + name + " agora? O Magic FPS Engine altera energia, processos, rede e servicos do Windows.")) return;
+        if (_busy || !UiTask.ConfirmRisky("Ativar " + name + " agora? O Magic FPS Engine altera energia, processos, rede e servicos do Windows.")) return;
         SetBusy(true, "Ativando " + name);
         var progress = new Progress<string>(line =>
         {
@@ -137,7 +137,7 @@ public sealed class UltimateFpsEngineForm : UserControl
         var module = _modules.SelectedItems.Count == 0 ? null : _modules.SelectedItems[0].Tag as UltimateFpsModule;
         var run = module == null ? null : pick(module);
         if (_busy || module == null || run == null) return;
-        if (action == "APLICAR" && !Confirm("Aplicar " + module.Name + " agora?")) return;
+        if (action == "APLICAR" && !UiTask.ConfirmRisky("Aplicar " + module.Name + " agora?")) return;
         SetBusy(true, action + " " + module.Name);
         _status.Text = action + ": " + module.Name + "...";
         try
@@ -177,37 +177,6 @@ public sealed class UltimateFpsEngineForm : UserControl
     private static string Snapshot(MagicFpsSnapshot s) =>
         $"{s.ProcessCount} processos | RAM livre {s.AvailableRamMb} MB | CPU {s.CpuUsagePercent}% | RAM {s.RamUsagePercent}% | Disco {s.DriveUsagePercent}% | Latencia {s.InputLatency}";
 
-    private static bool Confirm(string text) =>
-        !new AppSettingsService().Load().ConfirmRiskyOptimizations
-        || MessageBox.Show(text, "Confirmar", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
-
     private void Append(string text) { if (IsDisposed || Disposing || _log.IsDisposed) return; _log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}{Environment.NewLine}"); }
 
-    private static Panel PanelFrame(string title, Control content)
-    {
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = FensavanTheme.Background, Margin = new Padding(0, 0, 0, 8) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, FensavanTheme.FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
-        };
-        content.BackColor = FensavanTheme.Field;
-        panel.Controls.Add(content);
-        return panel;
-    }
-
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }

@@ -44,13 +44,13 @@ public sealed class WindowsUltraPerformanceForm : UserControl
         layout.Controls.Add(header, 0, 0);
 
         _state = new Label { Dock = DockStyle.Fill, Text = "Lendo estado atual...", ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 9f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-        layout.Controls.Add(PanelFrame("Estado atual", _state), 0, 1);
+        layout.Controls.Add(FensavanTheme.Frame("Estado atual", _state), 0, 1);
 
         _level = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = FensavanTheme.Field, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontBody(9f), Width = 180, Margin = new Padding(0, 4, 10, 0) };
         foreach (WindowsUltraLevel level in Enum.GetValues(typeof(WindowsUltraLevel))) _level.Items.Add(WindowsUltraService.LevelName(level));
         _level.SelectedIndex = 0;
-        _analyze = Button("ANALISAR");
-        _optimize = Button("OTIMIZAR");
+        _analyze = FensavanTheme.ActionButton("ANALISAR");
+        _optimize = FensavanTheme.ActionButton("OTIMIZAR");
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, WrapContents = true, Padding = new Padding(0, 6, 0, 4) };
         actions.Controls.AddRange(new Control[] { _level, _analyze, _optimize });
         layout.Controls.Add(actions, 0, 2);
@@ -60,7 +60,7 @@ public sealed class WindowsUltraPerformanceForm : UserControl
 
         _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         FensavanTheme.StyleTextBox(_log);
-        layout.Controls.Add(PanelFrame("Relatorio", _log), 0, 4);
+        layout.Controls.Add(FensavanTheme.Frame("Relatorio", _log), 0, 4);
 
         _analyze.Clicked += (_, _) => UiTask.FireAndForget(() => RunAsync(WindowsUltraAction.Analyze), _analyze);
         _optimize.Clicked += (_, _) => UiTask.FireAndForget(() => RunAsync(WindowsUltraAction.Optimize), _optimize);
@@ -78,7 +78,7 @@ public sealed class WindowsUltraPerformanceForm : UserControl
     {
         var level = (WindowsUltraLevel)_level.SelectedIndex;
         var name = WindowsUltraService.LevelName(level);
-        if (action == WindowsUltraAction.Optimize && !Confirm("Aplicar o nivel " + name + " agora? Servicos, apps e tarefas agendadas do Windows serao alterados.")) return;
+        if (action == WindowsUltraAction.Optimize && !UiTask.ConfirmRisky("Aplicar o nivel " + name + " agora? Servicos, apps e tarefas agendadas do Windows serao alterados.")) return;
         _analyze.Enabled = _optimize.Enabled = _level.Enabled = false;
         _progress.Caption = (action == WindowsUltraAction.Analyze ? "Analisando " : "Otimizando ") + name;
         _progress.Value = 30;
@@ -105,37 +105,6 @@ public sealed class WindowsUltraPerformanceForm : UserControl
         _analyze.Enabled = _optimize.Enabled = _level.Enabled = true;
     }
 
-    private static bool Confirm(string text) =>
-        !new AppSettingsService().Load().ConfirmRiskyOptimizations
-        || MessageBox.Show(text, "Confirmar", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
-
     private void Append(string text) { if (IsDisposed || Disposing || _log.IsDisposed) return; _log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}{Environment.NewLine}"); }
 
-    private static Panel PanelFrame(string title, Control content)
-    {
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = FensavanTheme.Background, Margin = new Padding(0, 0, 0, 8) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, FensavanTheme.FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
-        };
-        content.BackColor = FensavanTheme.Field;
-        panel.Controls.Add(content);
-        return panel;
-    }
-
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }

@@ -342,6 +342,36 @@ namespace Optimizer.Utils
             return path;
         }
 
+        /// <summary>A premium card titled at its top, holding content on the field colour.</summary>
+        public static Panel Frame(string title, Control content)
+        {
+            var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = Background, Margin = new Padding(0, 0, 10, 8) };
+            panel.Paint += (_, e) =>
+            {
+                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
+                TextRenderer.DrawText(e.Graphics, title, FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), Text, TextFormatFlags.EndEllipsis);
+            };
+            content.BackColor = Field;
+            panel.Controls.Add(content);
+            return panel;
+        }
+
+        /// <summary>The pages' action button.</summary>
+        public static Optimizer.Controls.RoundedButton ActionButton(string text) => new()
+        {
+            Text = text,
+            Width = 132,
+            Height = 34,
+            CornerRadius = 8,
+            BaseColor = Field,
+            HoverColor = ButtonHover,
+            PressedColor = ButtonPressed,
+            ForeColor = Color.White,
+            Font = new Font("Segoe UI Semibold", 7.8f),
+            Margin = new Padding(0, 0, 10, 0)
+        };
+
         public static void ApplyRecursive(Control control)
         {
             // Transparent or unset backgrounds first get an opaque theme color: Background for

@@ -50,6 +50,14 @@ public static class UiTask
         }
     }
 
+    /// <summary>
+    /// Asks before a risky action while AppSettings.ConfirmRiskyOptimizations is on; true when it
+    /// may run.
+    /// </summary>
+    public static bool ConfirmRisky(string question) =>
+        !new Optimizer.Services.AppSettingsService().Load().ConfirmRiskyOptimizations
+        || MessageBox.Show(question, "Confirmar", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
+
     private static void ShowError(Exception ex)
     {
         MessageBox.Show(
