@@ -449,28 +449,12 @@ public sealed class FensavanFpsEngine
 
     private static string Line(OptimizationActionResult result) => Line(result.Succeeded, result.Message);
 
-    /// <summary>Runs a tool with no window and both pipes read; after timeoutSeconds its process tree is killed.</summary>
     private static async Task<(bool Ok, string Output)> RunAsync(string file, string arguments, int timeoutSeconds)
     {
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(file, arguments)
-            {
-                CreateNoWindow = true,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            if (process == null) return (false, file + " nao iniciou.");
-            var output = process.StandardOutput.ReadToEndAsync();
-            var error = process.StandardError.ReadToEndAsync();
-            var exit = process.WaitForExitAsync();
-            if (await Task.WhenAny(exit, Task.Delay(TimeSpan.FromSeconds(timeoutSeconds))) != exit)
-            {
-                try { process.Kill(true); } catch (Exception ex) { Logger.Log(ex); }
-                return (false, file + " excedeu o tempo limite.");
-            }
-            return (process.ExitCode == 0, await output + await error);
+            var (exitCode, output) = await Task.Run(() => ProcessRunner.Run(file, arguments, TimeSpan.FromSeconds(timeoutSeconds)));
+            return (exitCode == 0, output);
         }
         catch (Exception ex)
         {

@@ -554,7 +554,7 @@ public sealed class OptimizationService
 
     /// <summary>
     /// Runs only on Windows and when the command exists, with output captured and a time limit;
-    /// Ok means exit code 0. A command that outlives its limit is killed with its children.
+    /// Ok means exit code 0.
     /// </summary>
     private static (bool Ok, string Output) Run(Command command)
     {
@@ -562,28 +562,15 @@ public sealed class OptimizationService
         {
             if (!SystemCompatibility.IsWindows) return (false, SystemCompatibility.CompatibleSkip(command.File));
             if (!SystemCompatibility.CommandExists(command.File)) return (false, SystemCompatibility.CompatibleSkip(command.File + " nao encontrado"));
-            using var process = Process.Start(new ProcessStartInfo(command.File, command.Args)
-            {
-                CreateNoWindow = true,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            if (process == null) return (false, SystemCompatibility.CompatibleSkip(command.File + " nao iniciou"));
-            // Both pipes are drained while waiting, so a chatty command cannot block on a full pipe.
-            var output = process.StandardOutput.ReadToEndAsync();
-            var error = process.StandardError.ReadToEndAsync();
-            if (!process.WaitForExit(command.TimeoutSeconds * 1000))
-            {
-                try { process.Kill(true); }
-                catch (Exception ex) { Logger.Log(ex); }
-                Logger.LogEntry("OptimizationService", $"{command.File} {command.Args}: tempo limite", null, "WARN");
-                return (false, command.File + " ignorado por tempo limite de seguranca.");
-            }
-            var text = (output.Result + Environment.NewLine + error.Result).Trim();
-            if (process.ExitCode != 0)
-                Logger.LogEntry("OptimizationService", $"{command.File} {command.Args} (saida {process.ExitCode}): {text}", null, "WARN");
-            return (process.ExitCode == 0, text);
+            var (exitCode, text) = ProcessRunner.Run(command.File, command.Args, TimeSpan.FromSeconds(command.TimeoutSeconds));
+            if (exitCode != 0)
+                Logger.LogEntry("OptimizationService", $"{command.File} {command.Args} (saida {exitCode}): {text}", null, "WARN");
+            return (exitCode == 0, text);
+        }
+        catch (TimeoutException)
+        {
+            Logger.LogEntry("OptimizationService", $"{command.File} {command.Args}: tempo limite", null, "WARN");
+            return (false, command.File + " ignorado por tempo limite de seguranca.");
         }
         catch (Exception ex)
         {
