@@ -22,6 +22,8 @@ public class FensavanFpsEngineTests
         using var game = Process.Start(Path.Combine(dir, "cs2"), "30")!;
         try
         {
+            // The new process carries its name once it has started.
+            Assert.True(TestUi.WaitUntil(() => Process.GetProcessesByName("cs2").Length > 0, 5000));
             var snapshot = new FensavanFpsEngine().GetSnapshot();
             Assert.Equal(HardwareMonitor.Instance.GetProcessorName(), snapshot.CpuName);
             Assert.Equal(HardwareMonitor.Instance.GetGpuName(), snapshot.GpuName);

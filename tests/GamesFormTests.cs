@@ -49,6 +49,7 @@ public class GamesFormTests
         using var victim = Process.Start(exe, "60");
         try
         {
+            Assert.True(TestUi.WaitUntil(() => Process.GetProcessesByName(Path.GetFileName(exe)).Length > 0, 5000));
             WithProfiles($"[{{\"Name\":\"Teste\",\"ProcessesToClose\":\"{Path.GetFileName(exe)},steam\"}}]", () =>
             {
                 var page = new GamesForm();

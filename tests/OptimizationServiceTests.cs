@@ -90,7 +90,7 @@ public sealed class OptimizationServiceTests : IDisposable
         var processes = new[] { Start("OneDrive"), Start("RocketLeague"), Start("cs2") };
         try
         {
-            Thread.Sleep(300);
+            Assert.True(TestUi.WaitUntil(() => new[] { "OneDrive", "RocketLeague", "cs2" }.All(n => Process.GetProcessesByName(n).Length > 0), 5000));
             _optimizer.StopGamingBackgroundProcesses();
             _optimizer.SetDetectedGamesHighPriority();
 

@@ -20,7 +20,7 @@ internal static class TestUi
     /// <summary>Shows the control in a form so Load runs, then pumps messages until the condition holds.</summary>
     public static Form Host(Control page)
     {
-        UsePump();
+        UseUiContext();
         var form = new Form { Width = 1200, Height = 800, ShowInTaskbar = false };
         page.Dock = DockStyle.Fill;
         form.Controls.Add(page);
@@ -31,30 +31,30 @@ internal static class TestUi
 
     public static void Click(Control button)
     {
-        UsePump();
+        UseUiContext();
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
     }
 
+    private static readonly FieldInfo? InvokeControl =
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+
     /// <summary>
-    /// In place of xunit's context: the page's awaits resume on this thread while WaitUntil pumps,
-    /// as they do on the app's UI thread.
+    /// In place of xunit's context, WinForms' own, as on the app's UI thread: the page's awaits
+    /// resume here while WaitUntil pumps. Mono's WinForms context posts through one static control
+    /// bound to the thread that made it, and xunit may move tests to another thread, so that control
+    /// is made again on this one.
     /// </summary>
-    private static void UsePump()
+    private static void UseUiContext()
     {
         ThreadPool.SetMinThreads(64, 64);
-        if (SynchronizationContext.Current is not Pump) SynchronizationContext.SetSynchronizationContext(new Pump());
-    }
-
-    private sealed class Pump : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-
-        public void Drain()
+        if (InvokeControl?.GetValue(null) is Control { InvokeRequired: true })
         {
-            while (_queue.TryDequeue(out var work)) work.Callback(work.State);
+            var control = new Control();
+            control.CreateControl();
+            InvokeControl.SetValue(null, control);
         }
+        if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
     }
 
     public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000)
@@ -63,7 +63,6 @@ internal static class TestUi
         while (DateTime.UtcNow < deadline)
         {
             Application.DoEvents();
-            (SynchronizationContext.Current as Pump)?.Drain();
             if (condition()) return true;
             Thread.Sleep(20);
         }

@@ -56,7 +56,7 @@ public sealed class GamesForm : UserControl
         _list = new ListBox { Dock = DockStyle.Fill };
         FensavanTheme.StyleListBox(_list);
         _list.SelectedIndexChanged += (_, _) => { if (Selected() is { } p) Edit(p); };
-        body.Controls.Add(PanelFrame("Perfis", _list), 0, 0);
+        body.Controls.Add(FensavanTheme.Frame("Perfis", _list), 0, 0);
 
         var editor = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = FensavanTheme.Field };
         _name = Field();
@@ -66,13 +66,13 @@ public sealed class GamesForm : UserControl
         _freeMemory = Switch("Liberar memoria antes de jogar");
         _gameMode = Switch("Game Mode do Windows");
         editor.Controls.AddRange(new Control[] { Caption("Nome do perfil"), _name, _powerPlan, _closeApps, _freeMemory, _gameMode, Caption("Processos a fechar (separados por virgula)"), _processes });
-        body.Controls.Add(PanelFrame("Editor", editor), 1, 0);
+        body.Controls.Add(FensavanTheme.Frame("Editor", editor), 1, 0);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 6, 0, 4) };
-        var add = Button("NOVO");
-        var save = Button("SALVAR");
-        var delete = Button("EXCLUIR");
-        _apply = Button("APLICAR");
+        var add = FensavanTheme.ActionButton("NOVO");
+        var save = FensavanTheme.ActionButton("SALVAR");
+        var delete = FensavanTheme.ActionButton("EXCLUIR");
+        _apply = FensavanTheme.ActionButton("APLICAR");
         actions.Controls.AddRange(new Control[] { add, save, delete, _apply });
         root.Controls.Add(actions, 0, 2);
 
@@ -207,32 +207,4 @@ public sealed class GamesForm : UserControl
     }
 
     private static CheckBox Switch(string text) => new() { Text = text, AutoSize = true, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontBody(8.6f), Margin = new Padding(0, 4, 0, 4) };
-
-    private static Panel PanelFrame(string title, Control content)
-    {
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 34, 12, 12), BackColor = FensavanTheme.Background, Margin = new Padding(0, 0, 10, 0) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, FensavanTheme.FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
-        };
-        content.BackColor = FensavanTheme.Field;
-        panel.Controls.Add(content);
-        return panel;
-    }
-
-    private static RoundedButton Button(string text) => new()
-    {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 0, 10, 0)
-    };
 }
