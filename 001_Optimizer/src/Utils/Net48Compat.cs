@@ -87,7 +87,7 @@ internal static class Net48Compat
             {
                 if (!Placeholders.TryGetValue(textBox, out var label))
                 {
-                    label = new Label { Dock = DockStyle.Fill, ForeColor = Color.Gray, Cursor = Cursors.IBeam, BackColor = Color.Transparent };
+                    label = new PlaceholderLabel { Dock = DockStyle.Fill, ForeColor = Color.Gray, Cursor = Cursors.IBeam, BackColor = Color.Transparent };
                     label.Click += (_, _) => textBox.Focus();
                     textBox.Controls.Add(label);
                     void Refresh(object? sender, EventArgs e)
@@ -107,5 +107,13 @@ internal static class Net48Compat
                 label.Text = value ?? string.Empty;
             }
         }
+    }
+
+    /// <summary>Draws its one line even where the box is shorter than a Label's own line box.</summary>
+    private sealed class PlaceholderLabel : Label
+    {
+        protected override void OnPaint(PaintEventArgs e) =>
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor,
+                TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 }
