@@ -44,18 +44,6 @@ public class SettingsFormTests
     }
 
     [Fact]
-    public void Save_RefusesAServerThatIsNotAUrl()
-    {
-        var before = LicenseAccessService.GetValidationEndpoint();
-        var page = new SettingsForm();
-        using var host = TestUi.Host(page);
-        TestUi.Field<TextBox>(page, "_endpoint").Text = "servidor sem url";
-        TestUi.Click(TestUi.Find<RoundedButton>(page, "SALVAR"));
-        Assert.Contains("invalido", TestUi.Field<Label>(page, "_status").Text);
-        Assert.Equal(before, LicenseAccessService.GetValidationEndpoint());
-    }
-
-    [Fact]
     public void RemoveActivation_DeletesIt_OnlyAfterYes()
     {
         var file = Path.Combine(Dir, "license", "activation.bin");

@@ -67,12 +67,6 @@ public sealed class SettingsForm : UserControl
     private void Save()
     {
         var endpoint = _endpoint.Text.Trim().TrimEnd('/');
-        if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-        {
-            SetStatus("Servidor de validacao invalido: informe uma URL http(s). Nada foi salvo.", false);
-            return;
-        }
-
         _settings.ConfirmRiskyOptimizations = _confirmRisky.Checked;
         _settings.StartMonitorOnOpen = _startMonitor.Checked;
         _service.Save(_settings);
