@@ -37,12 +37,7 @@ public sealed class BackupCenterForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 34));
         Controls.Add(layout);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
-        header.Controls.Add(new Label { Text = "Backup", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Backups salvos antes de cada alteracao e restauracao completa do sistema.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        layout.Controls.Add(header, 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Backup", "Backups salvos antes de cada alteracao e restauracao completa do sistema."), 0, 0);
 
         _list = new ListView { Dock = DockStyle.Fill, View = View.Details, MultiSelect = false };
         FensavanTheme.StyleListView(_list);

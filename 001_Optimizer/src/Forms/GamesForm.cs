@@ -40,12 +40,7 @@ public sealed class GamesForm : UserControl
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 38));
         Controls.Add(root);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
-        header.Controls.Add(new Label { Text = "Perfis Gamer", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Um perfil por jogo. Salvar com um nome novo cria outro perfil.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft }, 0, 1);
-        root.Controls.Add(header, 0, 0);
+        root.Controls.Add(FensavanTheme.PageHeader("Perfis Gamer", "Um perfil por jogo. Salvar com um nome novo cria outro perfil."), 0, 0);
 
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = BackColor, Margin = new Padding(0, 8, 0, 8) };
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240));

@@ -39,12 +39,7 @@ public sealed class MonitorForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         Controls.Add(layout);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
-        header.Controls.Add(new Label { Text = "Monitor", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Leituras ao vivo, analise do sistema, analise IA, scanner, comparativo e relatorio.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        layout.Controls.Add(header, 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Monitor", "Leituras ao vivo, analise do sistema, analise IA, scanner, comparativo e relatorio."), 0, 0);
 
         var cards = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 1, BackColor = BackColor };
         var readings = new[] { ("CPU", _cpu), ("RAM", _ram), ("GPU", _gpu), ("Temperatura", _temp), ("Clock CPU", _clock), ("Rede recebido / enviado", _net) };

@@ -32,7 +32,7 @@ public sealed class ProTweaksForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 46));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 32));
         Controls.Add(layout);
-        layout.Controls.Add(CreateHeader(), 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Pro Tweaks", "Tweaks de registro com backup, manutencao do sistema e scripts. Cada resultado fica no log."), 0, 0);
 
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = BackColor, Margin = new Padding(0, 8, 0, 8) };
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -95,16 +95,6 @@ public sealed class ProTweaksForm : UserControl
         if (Selected("aplicar") is not { } tweak) return;
         if (!UiTask.ConfirmRisky($"Aplicar \"{tweak.Name}\" (risco {tweak.Risk})? Um backup do registro e criado antes.")) return;
         Report(tweak.Name, await Task.Run(() => _registry.Apply(tweak.Id)));
-    }
-
-    private static Control CreateHeader()
-    {
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = FensavanTheme.Background };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        header.Controls.Add(new Label { Text = "Pro Tweaks", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Tweaks de registro com backup, manutencao do sistema e scripts. Cada resultado fica no log.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        return header;
     }
 
     /// <summary>

@@ -41,12 +41,7 @@ public sealed class UltimateFpsEngineForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 45));
         Controls.Add(layout);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        header.Controls.Add(new Label { Text = "Magic FPS Engine", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Perfil gamer em um clique e modulos de analise, aplicacao e restauracao.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        layout.Controls.Add(header, 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Magic FPS Engine", "Perfil gamer em um clique e modulos de analise, aplicacao e restauracao."), 0, 0);
 
         _mode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = FensavanTheme.Field, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontBody(9f), Width = 220, Margin = new Padding(0, 4, 10, 0) };
         foreach (MagicFpsMode mode in Enum.GetValues(typeof(MagicFpsMode))) _mode.Items.Add(UltimateFpsEngineService.MagicModeName(mode));

@@ -32,12 +32,7 @@ public sealed class UpdatesForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         Controls.Add(layout);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
-        header.Controls.Add(new Label { Text = "Release", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Versao instalada e verificacao de integridade do pacote de lancamento.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        layout.Controls.Add(header, 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Release", "Versao instalada e verificacao de integridade do pacote de lancamento."), 0, 0);
 
         var cards = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = BackColor };
         cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));

@@ -36,12 +36,7 @@ public sealed class WindowsUltraPerformanceForm : UserControl
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         Controls.Add(layout);
 
-        var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = BackColor };
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
-        header.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        header.Controls.Add(new Label { Text = "Windows Ultra Performance", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        header.Controls.Add(new Label { Text = "Servicos, processos, apps e tarefas agendadas do Windows reduzidos por nivel.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
-        layout.Controls.Add(header, 0, 0);
+        layout.Controls.Add(FensavanTheme.PageHeader("Windows Ultra Performance", "Servicos, processos, apps e tarefas agendadas do Windows reduzidos por nivel."), 0, 0);
 
         _state = new Label { Dock = DockStyle.Fill, Text = "Lendo estado atual...", ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 9f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
         layout.Controls.Add(FensavanTheme.Frame("Estado atual", _state), 0, 1);

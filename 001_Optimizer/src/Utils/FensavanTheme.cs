@@ -342,6 +342,17 @@ namespace Optimizer.Utils
             return path;
         }
 
+        /// <summary>A page's title in the display font over its muted subtitle.</summary>
+        public static Control PageHeader(string title, string subtitle)
+        {
+            var header = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Background };
+            header.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
+            header.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            header.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill, ForeColor = Text, Font = FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+            header.Controls.Add(new Label { Text = subtitle, Dock = DockStyle.Fill, ForeColor = MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
+            return header;
+        }
+
         /// <summary>A premium card titled at its top, holding content on the field colour.</summary>
         public static Panel Frame(string title, Control content)
         {
