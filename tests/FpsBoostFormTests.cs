@@ -11,6 +11,7 @@ public class FpsBoostFormTests
     public void Buttons_RunAndWriteTheirLines()
     {
         using var answer = TestUi.Answer(DialogResult.Yes);
+        TestUi.UseUiContext(); // the page starts its status read in its constructor
         var page = new FpsBoostForm();
         var lines = new List<string>();
         var activity = TestUi.Field<Label>(page, "_activity");

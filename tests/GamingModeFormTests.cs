@@ -11,6 +11,7 @@ public class GamingModeFormTests
     [Fact]
     public void Switch_ShowsEachResult_AndStartsAndStopsTheBooster_AlsoWithThePage()
     {
+        TestUi.UseUiContext(); // the page starts its status read in its constructor
         var page = new GamingModeForm();
         using var host = TestUi.Host(page);
         var log = TestUi.Field<TextBox>(page, "_log");
@@ -38,6 +39,7 @@ public class GamingModeFormTests
     [Fact]
     public void FpsBoostCenter_IsInsideThePage_AndItsButtonsWork()
     {
+        TestUi.UseUiContext(); // the page starts its status read in its constructor
         var page = new GamingModeForm();
         using var host = TestUi.Host(page);
         using var dialogs = TestUi.Answer(DialogResult.OK); // the engine may report a sensor error

@@ -44,7 +44,7 @@ internal static class TestUi
     /// bound to the thread that made it, and xunit may move tests to another thread, so that control
     /// is made again on this one.
     /// </summary>
-    private static void UseUiContext()
+    public static void UseUiContext()
     {
         ThreadPool.SetMinThreads(64, 64);
         if (InvokeControl?.GetValue(null) is Control { InvokeRequired: true })
