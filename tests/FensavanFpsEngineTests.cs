@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using Microsoft.Win32;
 using Optimizer.Services;
 using Xunit;
 
@@ -58,6 +59,61 @@ public class FensavanFpsEngineTests
         finally
         {
             File.Delete(applied.BackupPath!);
+        }
+    }
+
+    [Fact]
+    public async Task ProfileSucceeds_OnItsStepsAlone_NotOnTheFixedLines()
+    {
+        // Here every step of Boost FPS takes its compatibility skip and no game runs.
+        var applied = await new FensavanFpsEngine().ApplyProfileAsync(FensavanFpsEngine.Profiles[0], null);
+        File.Delete(applied.BackupPath!);
+        Assert.Contains("OK: memoria liberada.", applied.LogLines);
+        Assert.False(applied.Succeeded);
+    }
+
+    [Fact]
+    public async Task Restore_FailsWhenNoStepRestoredAnything()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Optimizer", "backups", "fps_engine_99999999_000000_000.json");
+        var backup = new FensavanSafetyBackup { RegistryValues = [new("HKCU", @"Software\Optimizer.Tests", "Value", 1, "DWord", true)] };
+        File.WriteAllText(path, JsonSerializer.Serialize(backup));
+        try
+        {
+            var restored = await new FensavanFpsEngine().RestoreAsync(null);
+            Assert.Contains(restored.LogLines, l => l.StartsWith("IGNORADO: ") && l.EndsWith(@"Software\Optimizer.Tests\Value"));
+            Assert.False(restored.Succeeded);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task LaterApplies_KeepTheValuesFromBeforeTheFirst_ForEveryValueTheyWrite()
+    {
+        const string mmcss = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+        using var key = Registry.LocalMachine.CreateSubKey(mmcss);
+        var was = key.GetValue("SystemResponsiveness");
+        var engine = new FensavanFpsEngine();
+        key.SetValue("SystemResponsiveness", 20, RegistryValueKind.DWord);
+        var stable = await engine.ApplyStableFpsModeAsync(null);
+        // What the first apply writes on Windows; the second apply must not take it as the original.
+        key.SetValue("SystemResponsiveness", 10, RegistryValueKind.DWord);
+        var competitive = await engine.ApplyCompetitiveModeAsync(null);
+        try
+        {
+            var backup = JsonSerializer.Deserialize<FensavanSafetyBackup>(File.ReadAllText(competitive.BackupPath!))!;
+            Assert.Equal("20", backup.RegistryValues.Single(v => v.Name == "SystemResponsiveness").Value!.ToString());
+            foreach (var name in new[] { "NetworkThrottlingIndex", "GPU Priority", "Priority", "Scheduling Category", "SFIO Priority", "GlobalUserDisabled" })
+                Assert.Contains(backup.RegistryValues, v => v.Name == name);
+            var restored = await engine.RestoreAsync(null);
+            Assert.StartsWith("Backup lido: " + competitive.BackupPath, restored.LogLines[0]);
+        }
+        finally
+        {
+            File.Delete(stable.BackupPath!);
+            File.Delete(competitive.BackupPath!);
+            if (was == null) key.DeleteValue("SystemResponsiveness", false);
+            else key.SetValue("SystemResponsiveness", was);
         }
     }
 

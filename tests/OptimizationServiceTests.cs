@@ -77,7 +77,7 @@ public sealed class OptimizationServiceTests : IDisposable
     }
 
     [Fact]
-    public void ProcessPasses_ChangeOnlyUnprotectedTargets()
+    public void ProcessPasses_StopUnprotectedApps_AndRaiseEveryRunningGame()
     {
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "optpass_" + Guid.NewGuid().ToString("N"))).FullName;
         Process Start(string name)
@@ -96,8 +96,8 @@ public sealed class OptimizationServiceTests : IDisposable
 
             Assert.True(processes[0].WaitForExit(5000));
             Assert.Equal(ProcessPriorityClass.High, processes[1].PriorityClass);
-            // cs2 is a game ProcessSafety protects: left as it was.
-            Assert.Equal(ProcessPriorityClass.Normal, processes[2].PriorityClass);
+            // cs2 is a game ProcessSafety protects from being closed: it is raised all the same.
+            Assert.Equal(ProcessPriorityClass.High, processes[2].PriorityClass);
         }
         finally
         {

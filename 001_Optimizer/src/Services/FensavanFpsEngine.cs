@@ -12,7 +12,8 @@ namespace Optimizer.Services;
 
 /// <summary>
 /// FPS engine of the FPS Boost Center: reads the machine, backs up what a profile changes before
-/// applying it through OptimizationService, restores the newest backup, and measures real frame
+/// applying it through OptimizationService, restores the newest backup (which keeps the values from
+/// before the first apply since the last successful restore), and measures real frame
 /// times with the official PresentMon.
 /// </summary>
 public sealed class FensavanFpsEngine
@@ -22,6 +23,8 @@ public sealed class FensavanFpsEngine
     private static readonly string ToolsDir = Path.Combine(BaseDir, "tools", "PresentMon");
     private static readonly string PresentMonExe = Path.Combine(ToolsDir, "PresentMon.exe");
     private const string BackupPattern = "fps_engine_*.json";
+    /// <summary>Holds the file name of the backup the last successful restore read.</summary>
+    private static readonly string RestoredMarker = Path.Combine(BaseDir, "fps_engine_restored.txt");
     private const string PresentMonReleasesPage = "https://github.com/GameTechDev/PresentMon/releases";
     private const string PresentMonReleaseUrl = "https://github.com/GameTechDev/PresentMon/releases/download/v2.3.0/PresentMon-2.3.0-x64.exe";
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -56,7 +59,11 @@ public sealed class FensavanFpsEngine
     private static readonly RegistrySpec[] LowLatencySpecs =
     [
         new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness"),
-        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex")
+        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex"),
+        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games", "GPU Priority"),
+        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games", "Priority"),
+        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games", "Scheduling Category"),
+        new("HKLM", Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games", "SFIO Priority")
     ];
 
     private static readonly RegistrySpec[] BackgroundAppSpecs =
@@ -117,7 +124,9 @@ public sealed class FensavanFpsEngine
     public async Task<FensavanEngineResult> ApplyProfileAsync(FensavanProfile profile, IProgress<string>? progress)
     {
         var log = new List<string>();
+        var succeeded = false;
         void Step(string line) { log.Add(line); progress?.Report(line); Logger.LogEntry("FPS Engine", line); }
+        void Result(string line) { succeeded |= line.StartsWith("OK:", StringComparison.Ordinal); Step(line); }
 
         Step("Perfil " + profile.Name + ": criando backup de seguranca...");
         string backupPath;
@@ -135,10 +144,10 @@ public sealed class FensavanFpsEngine
 
         await Task.Run(() =>
         {
-            if (profile.UseHighPerformancePower) Step(Line(_optimizer.SetHighPerformancePowerPlan(), "Plano de energia alto desempenho"));
+            if (profile.UseHighPerformancePower) Result(Line(_optimizer.SetHighPerformancePowerPlan(), "Plano de energia alto desempenho"));
             if (profile.CloseBackgroundApps)
             {
-                Step(Line(_optimizer.DisableBackgroundApps()));
+                Result(Line(_optimizer.DisableBackgroundApps()));
                 _optimizer.StopGamingBackgroundProcesses();
                 Step("OK: encerramento de apps de fundo executado (sistema, Discord, launchers e jogos preservados).");
             }
@@ -147,26 +156,26 @@ public sealed class FensavanFpsEngine
                 _optimizer.FreeMemory();
                 Step("OK: memoria liberada.");
             }
-            if (profile.LowLatencyRegistry) Step(Line(_optimizer.OptimizeGameResponsiveness()));
-            Step(ApplyGamePriority(profile.GamePriority));
+            if (profile.LowLatencyRegistry) Result(Line(_optimizer.OptimizeGameResponsiveness()));
+            Result(ApplyGamePriority(profile.GamePriority));
         });
-        // The first two lines are the backup's; the run succeeds when one of the profile's steps did.
-        return new FensavanEngineResult(log.Skip(2).Any(l => l.StartsWith("OK:", StringComparison.Ordinal)), log, backupPath);
+        // Only the steps' own results count; the backup and the fixed lines are only logged.
+        return new FensavanEngineResult(succeeded, log, backupPath);
     }
 
     public async Task<FensavanEngineResult> RestoreAsync(IProgress<string>? progress)
     {
         var log = new List<string>();
+        var succeeded = false;
         void Step(string line) { log.Add(line); progress?.Report(line); Logger.LogEntry("FPS Engine", line); }
+        void Result(string line) { succeeded |= line.StartsWith("OK:", StringComparison.Ordinal); Step(line); }
 
         string? path = null;
         FensavanSafetyBackup? backup;
         try
         {
-            path = Directory.Exists(BackupDir)
-                ? Directory.GetFiles(BackupDir, BackupPattern).OrderByDescending(Path.GetFileName, StringComparer.Ordinal).FirstOrDefault()
-                : null;
-            backup = path == null ? null : JsonSerializer.Deserialize<FensavanSafetyBackup>(File.ReadAllText(path));
+            path = NewestBackupPath();
+            backup = ReadBackup(path);
         }
         catch (Exception ex)
         {
@@ -181,15 +190,21 @@ public sealed class FensavanFpsEngine
         }
 
         Step($"Backup lido: {path} ({backup.RegistryValues.Count} valor(es) de registro, criado em {backup.CreatedAt:dd/MM/yyyy HH:mm}).");
-        foreach (var item in backup.RegistryValues) Step(RestoreValue(item));
+        foreach (var item in backup.RegistryValues) Result(RestoreValue(item));
 
         if (string.IsNullOrWhiteSpace(backup.ActivePowerScheme))
             Step("IGNORADO: plano de energia nao registrado no backup.");
         else if (!SystemCompatibility.IsWindows || !SystemCompatibility.CommandExists("powercfg"))
             Step("IGNORADO: " + SystemCompatibility.CompatibleSkip("powercfg para restaurar o plano " + backup.ActivePowerScheme));
         else
-            Step(Line((await RunAsync("powercfg", "/setactive " + backup.ActivePowerScheme, 15)).Ok, "Plano de energia restaurado: " + backup.ActivePowerScheme));
-        return new FensavanEngineResult(true, log, path);
+            Result(Line((await RunAsync("powercfg", "/setactive " + backup.ActivePowerScheme, 15)).Ok, "Plano de energia restaurado: " + backup.ActivePowerScheme));
+        // The next apply starts a new safety point only once this one was restored.
+        if (succeeded)
+        {
+            try { File.WriteAllText(RestoredMarker, Path.GetFileName(path)); }
+            catch (Exception ex) { Logger.Log(ex); }
+        }
+        return new FensavanEngineResult(succeeded, log, path);
     }
 
     public async Task<FensavanFrameMetrics> CaptureFrameMetricsAsync(FensavanSnapshot snapshot, int seconds)
@@ -320,20 +335,34 @@ public sealed class FensavanFpsEngine
         catch (Exception ex) { Logger.Log(ex); }
     }
 
+    /// <summary>
+    /// While the newest backup has not been restored, the new one keeps its values and power plan
+    /// and reads only the values it lacks, so RESTORE returns to the state from before the first
+    /// of these applies.
+    /// </summary>
     private async Task<string> WriteBackupAsync(FensavanProfile profile)
     {
         var specs = (profile.LowLatencyRegistry ? LowLatencySpecs : []).Concat(profile.CloseBackgroundApps ? BackgroundAppSpecs : []);
+        var newest = NewestBackupPath();
+        var open = newest != null && Path.GetFileName(newest) != (File.Exists(RestoredMarker) ? File.ReadAllText(RestoredMarker) : null) ? ReadBackup(newest) : null;
+        var kept = open?.RegistryValues ?? [];
         var backup = new FensavanSafetyBackup
         {
             CreatedAt = DateTime.Now,
-            ActivePowerScheme = await ReadActivePowerSchemeAsync(),
-            RegistryValues = specs.Select(ReadValue).ToList()
+            ActivePowerScheme = string.IsNullOrEmpty(open?.ActivePowerScheme) ? await ReadActivePowerSchemeAsync() : open!.ActivePowerScheme,
+            RegistryValues = [.. kept, .. specs.Where(s => !kept.Any(v => v.RootName == s.RootName && v.Path == s.Path && v.Name == s.Name)).Select(ReadValue)]
         };
         Directory.CreateDirectory(BackupDir);
         var path = Path.Combine(BackupDir, "fps_engine_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture) + ".json");
         File.WriteAllText(path, JsonSerializer.Serialize(backup, JsonOptions));
         return path;
     }
+
+    private static string? NewestBackupPath() => Directory.Exists(BackupDir)
+        ? Directory.GetFiles(BackupDir, BackupPattern).OrderByDescending(Path.GetFileName, StringComparer.Ordinal).FirstOrDefault()
+        : null;
+
+    private static FensavanSafetyBackup? ReadBackup(string? path) => path == null ? null : JsonSerializer.Deserialize<FensavanSafetyBackup>(File.ReadAllText(path));
 
     private static async Task<string> ReadActivePowerSchemeAsync()
     {

@@ -107,7 +107,8 @@ public sealed class OptimizationService
     ];
     private static readonly Command[] BackgroundServicesStop = new[] { "WSearch", "SysMain", "DiagTrack", "MapsBroker" }.Select(s => Cmd("sc.exe", "stop " + s)).ToArray();
 
-    // Process lists. Discord, launchers, games and Windows itself are spared by ProcessSafety.
+    // Process lists. Discord, launchers, games and Windows itself are spared by ProcessSafety;
+    // the games are only raised, never closed.
     private static readonly string[] BackgroundApps =
         ["OneDrive", "PhoneExperienceHost", "YourPhone", "Widgets", "WidgetService", "GameBar", "GameBarFTServer", "MicrosoftEdgeUpdate", "GoogleUpdate", "AdobeARM", "jusched"];
     private static readonly string[] Browsers = ["chrome", "msedge", "firefox", "opera", "brave"];
@@ -136,7 +137,7 @@ public sealed class OptimizationService
     }, quiet: true);
 
     public void SetDetectedGamesHighPriority() => Act("Prioridade alta para jogos", () =>
-        PassResult("Prioridade alta para jogos", ProcessPass(Games, p => SetPriority(p, ProcessPriorityClass.High))), quiet: true);
+        PassResult("Prioridade alta para jogos", ProcessPass(Games, p => SetPriority(p, ProcessPriorityClass.High), spareProtected: false)), quiet: true);
 
     public void StopGamingBackgroundProcesses() => Act("Apps de fundo encerrados", () =>
         PassResult("Apps de fundo encerrados", ProcessPass(BackgroundApps, Stop)), quiet: true);
@@ -620,9 +621,10 @@ public sealed class OptimizationService
     // Mechanism: processes.
     /// <summary>
     /// Applies change to the running processes named in names that ProcessSafety does not protect;
-    /// returns how many were changed.
+    /// returns how many were changed. ProcessSafety keeps the games from being closed, so the pass
+    /// that raises their priority sets spareProtected to false; this app is never touched.
     /// </summary>
-    private static int ProcessPass(IEnumerable<string> names, Func<Process, bool> change)
+    private static int ProcessPass(IEnumerable<string> names, Func<Process, bool> change, bool spareProtected = true)
     {
         var targets = new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
         var changed = 0;
@@ -632,7 +634,8 @@ public sealed class OptimizationService
             {
                 try
                 {
-                    if (targets.Contains(process.ProcessName) && !ProcessSafety.IsProtectedProcess(process) && change(process)) changed++;
+                    if (targets.Contains(process.ProcessName) && process.Id != Environment.ProcessId
+                        && (!spareProtected || !ProcessSafety.IsProtectedProcess(process)) && change(process)) changed++;
                 }
                 catch (Exception ex) { Logger.Log(ex); }
             }
