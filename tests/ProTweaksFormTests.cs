@@ -52,6 +52,17 @@ public class ProTweaksFormTests
     }));
 
     [Fact]
+    public void Apply_MultiKeyTweak_ReachesItsResult_WithItsBackupFile() => WithConfirm(false, () => OnPage((page, log) =>
+    {
+        Select(page, "disable-gamedvr");
+        Click(page, log, "APLICAR", "Desativar Game DVR: ");
+        Assert.Contains("registros aplicados", log.Text);
+        var backup = log.Lines.Single(l => l.StartsWith("Arquivo: ")).Substring("Arquivo: ".Length);
+        Assert.StartsWith(Path.Combine(AppData, "backups", "registry", "disable-gamedvr_"), backup);
+        File.Delete(backup);
+    }));
+
+    [Fact]
     public void Apply_NeedsSelectionAndHonoursConfirmation()
     {
         OnPage((page, log) =>

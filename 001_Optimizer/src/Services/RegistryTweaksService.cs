@@ -362,7 +362,7 @@ public sealed class RegistryTweaksService
 
         if (exportablePaths.Length == 1)
         {
-            if (!RunReg($"export \"{exportablePaths[0]}\" \"{path}\" /y"))
+            if (!RunReg($"export \"{exportablePaths[0]}\" \"{path}\" /y") || !File.Exists(path))
             {
                 File.WriteAllText(path, "Windows Registry Editor Version 5.00\r\n", Encoding.Unicode);
             }
@@ -373,7 +373,7 @@ public sealed class RegistryTweaksService
         for (var i = 0; i < exportablePaths.Length; i++)
         {
             var partial = Path.Combine(BackupDir, $"{tweak.Id}_{stamp}_{i}.reg");
-            if (RunReg($"export \"{exportablePaths[i]}\" \"{partial}\" /y"))
+            if (RunReg($"export \"{exportablePaths[i]}\" \"{partial}\" /y") && File.Exists(partial))
             {
                 partialFiles.Add(partial);
             }
