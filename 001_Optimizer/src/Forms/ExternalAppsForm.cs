@@ -20,16 +20,14 @@ public sealed class ExternalAppsForm : UserControl
         BackColor = FensavanTheme.Background;
         Padding = new Padding(24, 14, 30, 24);
 
-        var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = BackColor };
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+        var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = BackColor };
+        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 72));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 68));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 46));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 32));
         Controls.Add(root);
 
-        root.Controls.Add(new Label { Text = "Apps", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        root.Controls.Add(new Label { Text = "Apps externos que todo gamer usa, instalados pelo winget ou pelo site oficial.", Dock = DockStyle.Fill, ForeColor = FensavanTheme.MutedText, Font = new Font("Segoe UI Semilight", 8.8f), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 1);
+        root.Controls.Add(FensavanTheme.PageHeader("Apps", "Apps externos que todo gamer usa, instalados pelo winget ou pelo site oficial."), 0, 0);
 
         _apps = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, BorderStyle = BorderStyle.None };
         FensavanTheme.StyleListView(_apps);
@@ -39,18 +37,18 @@ public sealed class ExternalAppsForm : UserControl
         _apps.Columns.Add("Site", 360);
         foreach (var app in _catalog.LoadDefault())
             _apps.Items.Add(new ListViewItem([app.Name, app.Category, app.WingetId, app.Site]) { Tag = app });
-        root.Controls.Add(Card(_apps), 0, 2);
+        root.Controls.Add(Card(_apps), 0, 1);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, Padding = new Padding(0, 6, 0, 4) };
         _install = FensavanTheme.ActionButton("INSTALAR");
         var site = FensavanTheme.ActionButton("ABRIR SITE");
         actions.Controls.Add(_install);
         actions.Controls.Add(site);
-        root.Controls.Add(actions, 0, 3);
+        root.Controls.Add(actions, 0, 2);
 
         _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None };
         FensavanTheme.StyleTextBox(_log);
-        root.Controls.Add(Card(_log), 0, 4);
+        root.Controls.Add(Card(_log), 0, 3);
 
         _install.Clicked += (_, _) => UiTask.FireAndForget(InstallAsync, _install);
         site.Clicked += (_, _) => OpenSite();

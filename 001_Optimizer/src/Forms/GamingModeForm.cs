@@ -26,11 +26,11 @@ public sealed class GamingModeForm : UserControl
         Padding = new Padding(24, 14, 30, 24);
 
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = BackColor };
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
+        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 72));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 150));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         Controls.Add(root);
-        root.Controls.Add(new Label { Text = "Gamer Mode", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+        root.Controls.Add(FensavanTheme.PageHeader("Gamer Mode", "Modo Jogo do Windows com runtime boost dos jogos e o FPS Boost Center."), 0, 0);
 
         var card = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, BackColor = FensavanTheme.Background, Padding = new Padding(14, 12, 14, 12), Margin = new Padding(0, 0, 0, 8) };
         card.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240));

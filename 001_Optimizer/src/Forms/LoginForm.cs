@@ -95,17 +95,11 @@ public sealed class LoginForm : Form
 
     private static Label Caption(string text) => new() { Text = text, Dock = DockStyle.Fill, Height = 24, ForeColor = FensavanTheme.MutedText, Font = FensavanTheme.FontBody(8.5f, FontStyle.Bold), TextAlign = ContentAlignment.BottomLeft };
 
-    private static RoundedButton Button(string text) => new()
+    private static RoundedButton Button(string text)
     {
-        Text = text,
-        Width = 132,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = FensavanTheme.Field,
-        HoverColor = FensavanTheme.ButtonHover,
-        PressedColor = FensavanTheme.ButtonPressed,
-        ForeColor = Color.White,
-        Font = FensavanTheme.FontBody(7.8f, FontStyle.Bold),
-        Margin = new Padding(0, 0, 10, 6)
-    };
+        var button = FensavanTheme.ActionButton(text);
+        button.Font = FensavanTheme.FontBody(7.8f, FontStyle.Bold);
+        button.Margin = new Padding(0, 0, 10, 6);
+        return button;
+    }
 }

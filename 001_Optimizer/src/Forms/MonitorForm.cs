@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Text;
 using System.Windows.Forms;
 using Optimizer.Controls;
@@ -17,7 +16,8 @@ public sealed class MonitorForm : UserControl
     private readonly HardwareMonitor _hardware = HardwareMonitor.Instance;
     private readonly ClientPerformanceCenterService _center = new();
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
-    private readonly Label _cpu = Value(), _ram = Value(), _gpu = Value(), _temp = Value(), _clock = Value(), _net = Value();
+    private readonly Label _cpu = FensavanTheme.ValueLabel(), _ram = FensavanTheme.ValueLabel(), _gpu = FensavanTheme.ValueLabel(),
+        _temp = FensavanTheme.ValueLabel(), _clock = FensavanTheme.ValueLabel(), _net = FensavanTheme.ValueLabel();
     private readonly RoundedButton _toggle;
     private readonly Label _status;
     private readonly TextBox _log;
@@ -46,7 +46,7 @@ public sealed class MonitorForm : UserControl
         foreach (var (title, value) in readings)
         {
             cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / readings.Length));
-            cards.Controls.Add(Card(title, value));
+            cards.Controls.Add(FensavanTheme.ValueCard(title, value));
         }
         layout.Controls.Add(cards, 0, 1);
 
@@ -175,21 +175,4 @@ public sealed class MonitorForm : UserControl
     private static string Percent(float value) => value >= 0 ? value.ToString("F1") + " %" : "N/A";
 
     private void Append(string text) { if (IsDisposed || Disposing || _log.IsDisposed) return; _log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}{Environment.NewLine}"); }
-
-    private static Label Value() => new() { Text = "--", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, BackColor = Color.Transparent, Font = FensavanTheme.FontTitle(12, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-
-    private static Panel Card(string title, Label value)
-    {
-        var font = FensavanTheme.FontBody(8.3f, FontStyle.Bold);
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 30, 12, 8), BackColor = FensavanTheme.Background, Margin = new Padding(0, 4, 10, 8) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, font, new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.MutedText, TextFormatFlags.EndEllipsis);
-        };
-        panel.Controls.Add(value);
-        return panel;
-    }
-
 }

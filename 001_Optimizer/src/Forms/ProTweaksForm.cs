@@ -93,6 +93,7 @@ public sealed class ProTweaksForm : UserControl
     private async Task ApplyAsync()
     {
         if (Selected("aplicar") is not { } tweak) return;
+        // The setting is read on each click, so a change made in Configuracoes applies at once.
         if (!UiTask.ConfirmRisky($"Aplicar \"{tweak.Name}\" (risco {tweak.Risk})? Um backup do registro e criado antes.")) return;
         Report(tweak.Name, await Task.Run(() => _registry.Apply(tweak.Id)));
     }
@@ -119,9 +120,6 @@ public sealed class ProTweaksForm : UserControl
         return null;
     }
 
-    /// <summary>
-    /// The setting is read on each click, so a change made in Configuracoes applies at once.
-    /// </summary>
     private void Report(string title, TweakActionResult result) => Report(title, result.Message, result.Path);
     private void Report(string title, MaintenanceResult result) => Report(title, result.Output, result.Path);
     private void Report(string title, ScriptRunResult result) => Report(title, result.Output, result.Path);

@@ -30,11 +30,11 @@ public sealed class SettingsForm : UserControl
         _settings = _service.Load();
 
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = BackColor };
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
+        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 72));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 236));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         Controls.Add(root);
-        root.Controls.Add(new Label { Text = "Configuracoes", Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, Font = FensavanTheme.FontDisplay(20, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+        root.Controls.Add(FensavanTheme.PageHeader("Configuracoes", "Preferencias do app e do tema, servidor da licenca, ativacao deste PC e logs."), 0, 0);
 
         var fields = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = true, BackColor = FensavanTheme.Background };
         _confirmRisky = Check("Confirmar otimizacoes arriscadas", _settings.ConfirmRiskyOptimizations);
@@ -114,17 +114,14 @@ public sealed class SettingsForm : UserControl
         return panel;
     }
 
-    private static RoundedButton Button(string text, Color color) => new()
+    private static RoundedButton Button(string text, Color color)
     {
-        Text = text,
-        Width = 160,
-        Height = 34,
-        CornerRadius = 8,
-        BaseColor = color,
-        HoverColor = ControlPaint.Light(color, 0.12f),
-        PressedColor = ControlPaint.Dark(color, 0.12f),
-        ForeColor = Color.White,
-        Font = new Font("Segoe UI Semibold", 7.8f),
-        Margin = new Padding(0, 4, 10, 0)
-    };
+        var button = FensavanTheme.ActionButton(text);
+        button.Width = 160;
+        button.BaseColor = color;
+        button.HoverColor = ControlPaint.Light(color, 0.12f);
+        button.PressedColor = ControlPaint.Dark(color, 0.12f);
+        button.Margin = new Padding(0, 4, 10, 0);
+        return button;
+    }
 }

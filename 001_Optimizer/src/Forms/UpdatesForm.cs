@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
 using Optimizer.Controls;
@@ -37,26 +36,15 @@ public sealed class UpdatesForm : UserControl
         var cards = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = BackColor };
         cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));
         cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
-        _version = Value(Application.ProductVersion);
-        _package = Value("Verificando...");
-        cards.Controls.Add(Card("Versao", _version), 0, 0);
-        cards.Controls.Add(Card("Pacote de lancamento", _package), 1, 0);
+        _version = FensavanTheme.ValueLabel(Application.ProductVersion);
+        _package = FensavanTheme.ValueLabel("Verificando...");
+        cards.Controls.Add(FensavanTheme.ValueCard("Versao", _version), 0, 0);
+        cards.Controls.Add(FensavanTheme.ValueCard("Pacote de lancamento", _package), 1, 0);
         layout.Controls.Add(cards, 0, 1);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = BackColor, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 6, 0, 4) };
-        _check = new RoundedButton
-        {
-            Text = "VERIFICAR NOVAMENTE",
-            Width = 160,
-            Height = 34,
-            CornerRadius = 8,
-            BaseColor = FensavanTheme.Field,
-            HoverColor = FensavanTheme.ButtonHover,
-            PressedColor = FensavanTheme.ButtonPressed,
-            ForeColor = Color.White,
-            Font = new Font("Segoe UI Semibold", 7.8f),
-            Margin = new Padding(0, 0, 10, 0)
-        };
+        _check = FensavanTheme.ActionButton("VERIFICAR NOVAMENTE");
+        _check.Width = 160;
         actions.Controls.Add(_check);
         layout.Controls.Add(actions, 0, 2);
 
@@ -87,21 +75,5 @@ public sealed class UpdatesForm : UserControl
         _package.ForeColor = valid ? Color.FromArgb(122, 220, 160) : Color.FromArgb(255, 150, 150);
         _log.AppendText($"[{DateTime.Now:HH:mm:ss}] Versao {Application.ProductVersion}: {text}{Environment.NewLine}");
         _check.Enabled = true;
-    }
-
-    private static Label Value(string text) => new() { Text = text, Dock = DockStyle.Fill, ForeColor = FensavanTheme.Text, BackColor = Color.Transparent, Font = FensavanTheme.FontTitle(12, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-
-    private static Panel Card(string title, Label value)
-    {
-        var font = FensavanTheme.FontBody(8.3f, FontStyle.Bold);
-        var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 30, 12, 8), BackColor = FensavanTheme.Background, Margin = new Padding(0, 4, 10, 8) };
-        panel.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, font, new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.MutedText, TextFormatFlags.EndEllipsis);
-        };
-        panel.Controls.Add(value);
-        return panel;
     }
 }

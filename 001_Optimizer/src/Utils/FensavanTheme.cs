@@ -368,6 +368,24 @@ namespace Optimizer.Utils
             return panel;
         }
 
+        /// <summary>A premium card with its muted title over one large value.</summary>
+        public static Panel ValueCard(string title, Label value)
+        {
+            var font = FontBody(8.3f, FontStyle.Bold);
+            var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 30, 12, 8), BackColor = Background, Margin = new Padding(0, 4, 10, 8) };
+            panel.Paint += (_, e) =>
+            {
+                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
+                TextRenderer.DrawText(e.Graphics, title, font, new Rectangle(12, 9, panel.Width - 24, 18), MutedText, TextFormatFlags.EndEllipsis);
+            };
+            panel.Controls.Add(value);
+            return panel;
+        }
+
+        /// <summary>The large value a ValueCard holds.</summary>
+        public static Label ValueLabel(string text = "--") => new() { Text = text, Dock = DockStyle.Fill, ForeColor = Text, BackColor = Color.Transparent, Font = FontTitle(12, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
+
         /// <summary>The pages' action button.</summary>
         public static Optimizer.Controls.RoundedButton ActionButton(string text) => new()
         {
