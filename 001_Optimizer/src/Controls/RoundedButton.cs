@@ -63,24 +63,13 @@ public class RoundedButton : Control
         var rect = new Rectangle(0, 0, Width - 1, Height - 1);
         if (rect.Width <= 0 || rect.Height <= 0) return;
         var fill = !Enabled ? Color.FromArgb(110, BaseColor) : _pressed ? PressedColor : _hover ? HoverColor : BaseColor;
-        using var path = RoundedPath(rect, CornerRadius);
+        // The theme's path takes the full bounds and keeps its 1 px border inside them.
+        using var path = FensavanTheme.RoundedRect(new Rectangle(0, 0, Width, Height), CornerRadius);
         using var brush = new SolidBrush(fill);
         using var border = new Pen(_hover && Enabled ? Color.FromArgb(150, FensavanTheme.Accent) : Color.FromArgb(66, 78, 92), 1f);
         g.FillPath(brush, path);
         g.DrawPath(border, path);
         TextRenderer.DrawText(g, Text, Font, rect, Enabled ? ForeColor : FensavanTheme.SubtleText,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-    }
-
-    private static GraphicsPath RoundedPath(Rectangle rect, int radius)
-    {
-        var path = new GraphicsPath();
-        var diameter = Math.Max(1, Math.Min(radius * 2, Math.Min(rect.Width, rect.Height)));
-        path.AddArc(rect.Left, rect.Top, diameter, diameter, 180, 90);
-        path.AddArc(rect.Right - diameter, rect.Top, diameter, diameter, 270, 90);
-        path.AddArc(rect.Right - diameter, rect.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(rect.Left, rect.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
     }
 }

@@ -323,7 +323,7 @@ namespace Optimizer.Utils
                 : new Font("Segoe UI", 9f, FontStyle.Regular);
         }
 
-        private static GraphicsPath RoundedRect(Rectangle rect, int radius)
+        internal static GraphicsPath RoundedRect(Rectangle rect, int radius)
         {
             var path = new GraphicsPath();
             if (rect.Width <= 0 || rect.Height <= 0) return path;
