@@ -84,6 +84,17 @@ public class LicensingTests
     }
 
     [Fact]
+    public void Account_PasswordIsStoredWithASlowSaltedHash()
+    {
+        using var saved = new SavedFile(SavedFile.AppData("account", "user.json"));
+        new UserAccountService().SaveActivatedLicense(Signed(), "user", "senha");
+        var account = new UserAccountService().Load()!;
+        var sha256 = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("senha:" + account.Salt)));
+        Assert.Equal(44, account.PasswordHash.Length);
+        Assert.NotEqual(sha256, account.PasswordHash);
+    }
+
+    [Fact]
     public void Register_Refuses()
     {
         // Nothing is written on a refusal; these put things back should a refusal ever be lost.

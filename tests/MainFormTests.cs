@@ -58,6 +58,15 @@ public class MainFormTests
     }
 
     [Fact]
+    public void WindowEdges_AreLeftToTheFormForResizing()
+    {
+        using var main = new MainForm();
+        Assert.Null(main.GetChildAtPoint(new Point(2, main.ClientSize.Height / 2)));
+        Assert.Null(main.GetChildAtPoint(new Point(main.ClientSize.Width - 3, main.ClientSize.Height - 3)));
+        Assert.NotNull(main.GetChildAtPoint(new Point(main.ClientSize.Width / 2, main.ClientSize.Height / 2)));
+    }
+
+    [Fact]
     public void ProfessionalToolsForm_KeepsOnlyTheToolsOfTheNamedCategories()
     {
         using var page = new ProfessionalToolsForm("Mouse", "Diagnostico de entrada.", "Mouse", "Gaming");

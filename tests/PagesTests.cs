@@ -50,6 +50,23 @@ public class PagesTests
     }
 
     [Fact]
+    public void Cleaner_Scan_AddsTheSizeOfFilesDeepInSubfolders()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "optimizer-test-" + Guid.NewGuid().ToString("N"));
+        var cleaner = new CleanerService();
+        var before = cleaner.ScanTempFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "a", "b"));
+        File.WriteAllBytes(Path.Combine(folder, "a", "b", "cache.bin"), new byte[3 << 20]);
+        try
+        {
+            var after = cleaner.ScanTempFolder();
+            Assert.True(after.TotalBytes - before.TotalBytes >= 3 << 20, $"{before} -> {after}");
+            Assert.True(after.FileCount > before.FileCount, $"{before} -> {after}");
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void Logs_ListsLogLines_AndSearchGreysOutTheRest()
     {
         var marker = "marca" + Guid.NewGuid().ToString("N");
@@ -83,6 +100,16 @@ public class PagesTests
         var actions = TestUi.Field<ListView>(page, "_lv").Items.Cast<ListViewItem>()
             .Select(r => r.SubItems[2].Text).Where(a => a.EndsWith(marker)).ToList();
         Assert.Equal(["novo " + marker, "antigo " + marker], actions);
+    }
+
+    [Fact]
+    public void History_AFileThatCantBeReadIsNotReplacedByANewRecord()
+    {
+        var path = SavedFile.AppData("history", "history.json");
+        using var saved = new SavedFile(path);
+        File.WriteAllText(path, "[{\"Category\":\"Teste\",");
+        new HistoryService().AddRecord(new HistoryRecord { Category = "Teste", Action = "novo" });
+        Assert.Equal("[{\"Category\":\"Teste\",", File.ReadAllText(path));
     }
 
     [Fact]

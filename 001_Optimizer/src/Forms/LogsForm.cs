@@ -95,13 +95,19 @@ public class LogsForm : UserControl
 
             foreach (string file in files)
             {
-                foreach (string line in File.ReadAllLines(file))
+                // A file that can't be read now, such as one being written, is passed over and the
+                // remaining files still load.
+                string[] lines;
+                try { lines = File.ReadAllLines(file); }
+                catch { continue; }
+                foreach (string line in lines)
                 {
                     var end = line.IndexOf(']');
-                    if (end < 0) continue;
+                    // A line with no ']' after its first character holds no timestamp and is
+                    // skipped.
+                    if (end < 1) continue;
                     // Assumes the line opens with '[' so the timestamp sits between index 1 and
-                    // the first ']'; "[12:00] x" gives "12:00". A line starting with ']' throws
-                    // here, and the catch below ends the whole load, leaving items added so far.
+                    // the first ']'; "[12:00] x" gives "12:00".
                     string ts = line.Substring(1, end - 1);
                     var rest = line.Substring(end + 1).Trim();
                     string level = "INFO";
@@ -138,11 +144,12 @@ public class LogsForm : UserControl
     {
         try
         {
-            var sfd = new SaveFileDialog { Filter = "Text Files|*.txt", FileName = "optimizer_logs.txt" };
+            using var sfd = new SaveFileDialog { Filter = "Text Files|*.txt", FileName = "optimizer_logs.txt" };
             if (sfd.ShowDialog() != DialogResult.OK)
                 return;
 
-            using StreamWriter writer = new(sfd.FileName); foreach (ListViewItem it in _lv.Items)
+            // The writer is closed, and the file complete, before the success box shows.
+            using (StreamWriter writer = new(sfd.FileName)) foreach (ListViewItem it in _lv.Items)
             {
                 string line = string.Join("\t", it.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(si => si.Text));
                 writer.WriteLine(line);

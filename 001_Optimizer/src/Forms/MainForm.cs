@@ -45,6 +45,9 @@ public class MainForm : Form
         Size = new Size(1380, 860);
         BackColor = FensavanTheme.Background;
         FormBorderStyle = FormBorderStyle.None;
+        // The fill-docked root stops this far from each edge, so hit tests there reach the form's
+        // WndProc and become resize borders.
+        Padding = new Padding(ResizeGripSize);
 
         var root = new TableLayoutPanel
         {
@@ -508,13 +511,16 @@ public class MainForm : Form
     }
 
     /// <summary>
-    /// The error view is added straight to the content panel and never goes into the cache.
+    /// The error view is added straight to the content panel and never goes into the cache. Only
+    /// the latest one is kept: an earlier error view is disposed.
     /// </summary>
     private void ShowPageError(string page, Exception ex)
     {
         ClearContent();
+        foreach (var earlier in _contentPanel.Controls.Find("PageError", false)) earlier.Dispose();
         var panel = new Panel
         {
+            Name = "PageError",
             Dock = DockStyle.Fill,
             BackColor = FensavanTheme.Background,
             Padding = new Padding(24)

@@ -79,14 +79,16 @@ public class AnalyserService
             // Top processes by memory usage
             try
             {
-                // Process objects are not disposed here, and any failure listing processes leaves
+                // Process objects are disposed once listed, and any failure listing processes leaves
                 // TopProcesses empty without adding to Errors.
-                var procs = System.Diagnostics.Process.GetProcesses().OrderByDescending(p => p.WorkingSet64).Take(10);
+                var all = System.Diagnostics.Process.GetProcesses();
+                var procs = all.OrderByDescending(p => p.WorkingSet64).Take(10);
                 foreach (var p in procs)
                 {
                     // Working set in whole megabytes, truncated; 157,286,400 bytes gives 150.
                     report.TopProcesses.Add(new ProcessInfo { Name = p.ProcessName, Pid = p.Id, MemoryMb = p.WorkingSet64 / 1024 / 1024 });
                 }
+                foreach (var p in all) p.Dispose();
             }
             catch { }
         }

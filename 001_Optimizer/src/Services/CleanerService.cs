@@ -32,10 +32,11 @@ public class CleanerService
             {
                 try 
                 { 
-                    // Length is read before deleting, so a file whose delete fails still counts
-                    // toward bytesFreed.
-                    bytesFreed += file.Length;
+                    // Length is read before deleting but added only after the delete succeeds,
+                    // so a locked file is not counted.
+                    var length = file.Length;
                     file.Delete(); 
+                    bytesFreed += length;
                     filesDeleted++;
                 } 
                 catch { }
@@ -88,9 +89,12 @@ public class CleanerService
             {
                 try
                 {
-                    // Counts only direct children of each subdirectory, so deeper files are missed
-                    // and subdirectory sizes are not added to totalSize.
-                    fileCount += dir.GetFiles().Length;
+                    // Every file below the subdirectory is counted and its size added.
+                    foreach (var file in dir.GetFiles("*", SearchOption.AllDirectories))
+                    {
+                        totalSize += file.Length;
+                        fileCount++;
+                    }
                 }
                 catch { }
             }

@@ -196,7 +196,8 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
         // Processes whose stats throw map to 0 MB in ToProcessInfo, and this filter drops them. It
         // also drops any process under 1 MB, because that MB value rounds down to 0. The rest are
         // ordered by memory, then by CPU time, and only the top 30 are kept.
-        var processes = Process.GetProcesses()
+        var running = Process.GetProcesses();
+        var processes = running
             .Select(ToProcessInfo)
             .Where(p => p.MemoryMb > 0)
             .OrderByDescending(p => p.MemoryMb)
@@ -211,14 +212,15 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
             (int)Math.Round(hardware.GetCpuUsagePercent()),
             (int)Math.Round(hardware.GetRamUsagePercent()),
             (long)(freeBytes / 1024 / 1024),
-            Process.GetProcesses().Length,
+            running.Length,
             engine.Score,
             processes);
     }
 
     /// <summary>
     /// Reading process stats can throw, for example on access denied or when the process has
-    /// already exited. In that case the name is kept with zero values.
+    /// already exited. In that case the name is kept with zero values. The process is disposed
+    /// once read.
     /// </summary>
     private static ClientProcessInfo ToProcessInfo(Process process)
     {
@@ -231,6 +233,7 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
         {
             return new ClientProcessInfo(process.ProcessName, 0, 0);
         }
+        finally { process.Dispose(); }
     }
 
     private static void Step(StringBuilder log, OptimizationActionResult result)
@@ -294,19 +297,19 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
             using var process = Process.Start(startInfo);
             if (process == null) return true;
             var exitTask = process.WaitForExitAsync();
-            // If the process has not exited after 10 seconds, its whole process tree is killed.
-            // Any failure while killing it is ignored.
+            // If the process has not exited after 10 seconds, its whole process tree is killed
+            // and the run counts as failed. Any failure while killing it is ignored.
             if (await Task.WhenAny(exitTask, Task.Delay(TimeSpan.FromSeconds(10))) != exitTask)
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
-                return true;
+                return false;
             }
-            return true;
+            return process.ExitCode == 0;
         }
         catch (Exception ex)
         {
             Logger.Log(ex);
-            return true;
+            return false;
         }
     }
 

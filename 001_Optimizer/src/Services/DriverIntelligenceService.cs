@@ -25,9 +25,11 @@ public sealed class DriverIntelligenceService
             using ManagementObjectSearcher s = new(query);
 
             // Any WMI failure ends the loop. Drivers collected up to that point are kept and still
-            // scored.
-            foreach (ManagementObject d in s.Get())
+            // scored. The collection and each object are disposed when done.
+            using ManagementObjectCollection results = s.Get();
+            foreach (ManagementObject d in results)
             {
+                using var driver = d;
                 string name = d["DeviceName"]?.ToString();
                 if (string.IsNullOrWhiteSpace(name))
                     continue;

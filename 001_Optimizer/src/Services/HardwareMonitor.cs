@@ -271,22 +271,26 @@ public class HardwareMonitor
     {
         try
         {
-            // Cache GPU counters on first call and reuse them
-            if (_gpuCounters.Count == 0)
+            // Instances are per process: counters are added for processes that started since the
+            // last call and dropped for those that exited; the rest are reused.
+            var category = new PerformanceCounterCategory("GPU Engine");
+            var instanceNames = category.GetInstanceNames();
+            foreach (var exited in _gpuCounters.Keys.Except(instanceNames).ToList())
             {
-                var category = new PerformanceCounterCategory("GPU Engine");
-                foreach (var instanceName in category.GetInstanceNames())
+                _gpuCounters[exited].Dispose();
+                _gpuCounters.Remove(exited);
+            }
+            foreach (var instanceName in instanceNames)
+            {
+                if (instanceName.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase) && !_gpuCounters.ContainsKey(instanceName))
                 {
-                    if (instanceName.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase))
+                    try
                     {
-                        try
-                        {
-                            var counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", instanceName);
-                            counter.NextValue(); // Prime it
-                            _gpuCounters[instanceName] = counter;
-                        }
-                        catch { }
+                        var counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", instanceName);
+                        counter.NextValue(); // Prime it
+                        _gpuCounters[instanceName] = counter;
                     }
+                    catch { }
                 }
             }
             

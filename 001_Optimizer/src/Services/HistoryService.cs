@@ -66,7 +66,9 @@ public class HistoryService
         }
         catch
         {
-            return new List<HistoryRecord>();
+            // A file that can't be read now reaches the callers' catch: GetAll shows an empty
+            // list, and AddRecord writes nothing rather than replace the stored history.
+            throw;
         }
     }
     

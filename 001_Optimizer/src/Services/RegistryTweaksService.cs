@@ -458,11 +458,12 @@ public sealed class RegistryTweaksService
                 return true;
             }
 
-            // Waits at most 4 seconds for reg.exe. A run still going after that is killed.
+            // Waits at most 4 seconds for reg.exe. A run still going after that is killed and
+            // counts as failed.
             if (!process.WaitForExit(4000))
             {
                 process.Kill();
-                return true;
+                return false;
             }
 
             if (process.ExitCode == 0)
@@ -470,13 +471,13 @@ public sealed class RegistryTweaksService
                 return true;
             }
 
-            Utils.Logger.Log("reg.exe " + arguments + " ignored by compatibility: " + process.StandardError.ReadToEnd());
-            return true;
+            Utils.Logger.Log("reg.exe " + arguments + " failed: " + process.StandardError.ReadToEnd());
+            return false;
         }
         catch (Exception ex)
         {
             Utils.Logger.Log(ex);
-            return true;
+            return false;
         }
     }
 }

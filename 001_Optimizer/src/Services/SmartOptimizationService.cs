@@ -155,15 +155,15 @@ public sealed class SmartOptimizationService
                     _state.SetEnabled(tool.Id, true);
                     Step(i + 3, "Aplicado: " + tool.Name);
                 }
-                else { ignored++; Step(i + 3, "Ignorado: " + tool.Name + " - " + result.Message); }
+                else { errors++; Step(i + 3, "Erro: " + tool.Name + " - " + result.Message); }
             }
             catch (Exception ex)
             {
-                // Exceptions from one tool are logged and counted as ignored, so the loop always
+                // Exceptions from one tool are logged and counted as errors, so the loop always
                 // continues to the remaining tools.
                 Logger.Log(ex);
-                ignored++;
-                Step(i + 3, "Ignorado: " + tool.Name + " - " + ex.Message);
+                errors++;
+                Step(i + 3, "Erro: " + tool.Name + " - " + ex.Message);
             }
         }
 
@@ -172,7 +172,7 @@ public sealed class SmartOptimizationService
         var summary = BuildSummary(goal, applied, alreadyActive, ignored, errors, lines);
         // Succeeded is true whenever the goal id was found; per-tool outcomes appear only in the
         // counts and summary.
-        return new SmartOptimizationReport(true, goal.Name, applied, alreadyActive, ignored, 0, summary, backupPath);
+        return new SmartOptimizationReport(true, goal.Name, applied, alreadyActive, ignored, errors, summary, backupPath);
     }
 
     private static string BuildSummary(SmartOptimizationGoal goal, int applied, int alreadyActive, int ignored, int errors, IReadOnlyList<string> lines)
@@ -183,7 +183,8 @@ public sealed class SmartOptimizationService
                "OK: " + applied + " otimizacoes aplicadas" + Environment.NewLine +
                "OK: " + alreadyActive + " ja estavam ativas" + Environment.NewLine +
                "OK: " + ignored + " ignoradas/incompativeis" + Environment.NewLine +
-               "IGNORADOS POR COMPATIBILIDADE: " + ignored + Environment.NewLine + Environment.NewLine +
+               "IGNORADOS POR COMPATIBILIDADE: " + ignored + Environment.NewLine +
+               "ERROS: " + errors + Environment.NewLine + Environment.NewLine +
                string.Join(Environment.NewLine, goal.CheckLines.Select(line => "[OK] " + line)) + Environment.NewLine + Environment.NewLine +
                "Detalhes:" + Environment.NewLine + string.Join(Environment.NewLine, lines);
     }

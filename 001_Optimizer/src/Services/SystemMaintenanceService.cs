@@ -47,12 +47,12 @@ public sealed class SystemMaintenanceService
     {
         // The "&&" operator makes sfc run only when DISM exits with 0, so a failed image repair
         // skips the file scan.
-        return await RunAsync("cmd.exe", "/c DISM /Online /Cleanup-Image /RestoreHealth && sfc /scannow", "Reparo SFC/DISM finalizado.");
+        return await RunAsync("cmd.exe", "/c DISM /Online /Cleanup-Image /RestoreHealth && sfc /scannow", "Reparo SFC/DISM finalizado.", TimeSpan.FromHours(2));
     }
 
     public async Task<MaintenanceResult> RunWinsatBenchmarkAsync()
     {
-        return await RunAsync("winsat.exe", "formal -restart clean", "Benchmark WinSAT finalizado.");
+        return await RunAsync("winsat.exe", "formal -restart clean", "Benchmark WinSAT finalizado.", TimeSpan.FromHours(2));
     }
 
     public MaintenanceResult OpenWindowsStartupManager()
@@ -160,7 +160,7 @@ h1{{color:#28d2aa}}.ok{{color:#2eaaff}}
     /// Always reports Succeeded = true, even on timeout, missing command, non-zero exit or
     /// exception; only the Output text tells success from a skip.
     /// </summary>
-    private static async Task<MaintenanceResult> RunAsync(string fileName, string arguments, string successMessage)
+    private static async Task<MaintenanceResult> RunAsync(string fileName, string arguments, string successMessage, TimeSpan? timeout = null)
     {
         try
         {
@@ -185,9 +185,10 @@ h1{{color:#28d2aa}}.ok{{color:#2eaaff}}
             var outputTask = process.StandardOutput.ReadToEndAsync();
             var errorTask = process.StandardError.ReadToEndAsync();
             var exitTask = process.WaitForExitAsync();
-            // The wait is capped at 12 seconds. Longer jobs such as DISM + sfc or a formal WinSAT
-            // run can hit it, and they then come back as a skip with no output.
-            if (await Task.WhenAny(exitTask, Task.Delay(TimeSpan.FromSeconds(12))) != exitTask)
+            // The wait is capped at 12 seconds unless the caller gives a longer bound, as the
+            // DISM + sfc repair and the formal WinSAT run do. A run past it comes back as a skip
+            // with no output.
+            if (await Task.WhenAny(exitTask, Task.Delay(timeout ?? TimeSpan.FromSeconds(12))) != exitTask)
             {
                 // Kill can throw if the process already exited between the timeout and this call;
                 // that race is swallowed because the result is a skip either way.

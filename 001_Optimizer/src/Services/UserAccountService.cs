@@ -48,8 +48,13 @@ public class UserAccountService
         if (!string.Equals(account.UserName, userName, StringComparison.OrdinalIgnoreCase))
             return false;
 
+        // Key-only accounts are saved with no salt and no hash, so they match no password.
+        if (string.IsNullOrEmpty(account.Salt))
+            return false;
+
+        // Accounts saved before the slow hash keep their single SHA-256 digest, so both are accepted.
         var expectedHash = Hash(password, account.Salt);
-        if (account.PasswordHash != expectedHash)
+        if (account.PasswordHash != expectedHash && account.PasswordHash != LegacyHash(password, account.Salt))
             return false;
 
         // A correct password is not enough; this machine must also hold a valid, signed, bound
@@ -181,6 +186,14 @@ public class UserAccountService
     }
 
     private static string Hash(string password, string salt)
+    {
+        // PBKDF2 with SHA-256 and 100000 iterations over the salt's UTF-8 bytes. The 32-byte key is
+        // 44 Base64 characters.
+        using var pbkdf2 = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 100_000, HashAlgorithmName.SHA256);
+        return Convert.ToBase64String(pbkdf2.GetBytes(32));
+    }
+
+    private static string LegacyHash(string password, string salt)
     {
         // The hash input is password, colon, salt: password "abc" with salt "s" gives "abc:s". The
         // SHA-256 digest is 32 bytes, which is 44 Base64 characters.

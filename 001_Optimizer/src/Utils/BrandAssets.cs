@@ -26,7 +26,9 @@ namespace Optimizer.Utils
             {
                 var bytes = GetLogoBytes();
                 if (bytes == null) return null;
-                using var stream = new MemoryStream(bytes);
+                // GDI+ reads from the stream for the image's whole life, so it stays open; a
+                // MemoryStream holds no handle and goes with the image.
+                var stream = new MemoryStream(bytes);
                 return Image.FromStream(stream);
             }
             catch

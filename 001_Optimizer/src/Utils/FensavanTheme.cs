@@ -196,10 +196,11 @@ namespace Optimizer.Utils
             {
                 // The title box is inset 18 px on each side and 14 px from the top, and is 24 px
                 // tall. A 300-wide panel gives a 264-wide title area.
+                using var titleFont = FontTitle(titleSize);
                 TextRenderer.DrawText(
                     graphics,
                     title,
-                    FontTitle(titleSize),
+                    titleFont,
                     new Rectangle(rect.Left + 18, rect.Top + 14, rect.Width - 36, 24),
                     Text,
                     TextFormatFlags.EndEllipsis);
@@ -253,10 +254,11 @@ namespace Optimizer.Utils
                 using var borderPen = new Pen(BorderSoft);
                 e.Graphics.FillRectangle(headerBrush, e.Bounds);
                 e.Graphics.DrawRectangle(borderPen, e.Bounds);
+                using var headerFont = FontBody(7.8f, FontStyle.Bold);
                 TextRenderer.DrawText(
                     e.Graphics,
                     e.Header?.Text ?? string.Empty,
-                    FontBody(7.8f, FontStyle.Bold),
+                    headerFont,
                     new Rectangle(e.Bounds.Left + 8, e.Bounds.Top, e.Bounds.Width - 12, e.Bounds.Height),
                     MutedText,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
@@ -361,7 +363,8 @@ namespace Optimizer.Utils
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-                TextRenderer.DrawText(e.Graphics, title, FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), Text, TextFormatFlags.EndEllipsis);
+                using var titleFont = FontBody(8.3f, FontStyle.Bold);
+                TextRenderer.DrawText(e.Graphics, title, titleFont, new Rectangle(12, 9, panel.Width - 24, 18), Text, TextFormatFlags.EndEllipsis);
             };
             content.BackColor = Field;
             panel.Controls.Add(content);
