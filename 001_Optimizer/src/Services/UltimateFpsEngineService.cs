@@ -3,6 +3,7 @@ using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Optimizer.Utils;
 
@@ -48,10 +49,9 @@ public sealed class UltimateFpsEngineService
             catch (Exception ex)
             {
                 Logger.Log(ex);
-                // A step that throws still counts as succeeded in realSteps, so it adds to the
-                // score and the OK count. It never reaches the applied list, though, so its
-                // message is not listed as skipped.
-                realSteps.Add(new OptimizationActionResult(true, name + ": ignorado por compatibilidade."));
+                // A step that throws counts as not succeeded, so it adds nothing to the score or
+                // the OK count and its message is listed as skipped.
+                realSteps.Add(new OptimizationActionResult(false, name + ": ignorado por compatibilidade."));
             }
         }
 
@@ -146,7 +146,7 @@ public sealed class UltimateFpsEngineService
             Module("frametime", "Frame Time Optimizer", "Mede FPS, frame time, 1% low, 0.1% low e stutter com PresentMon.", AnalyzeFrameTimeAsync),
             Module("display", "Display Optimizer", "Detecta Hz, monitores, VRR provavel e abre configuracao segura.", AnalyzeDisplayAsync, OpenDisplaySettingsAsync),
             Module("graphics", "Graphics Settings Optimizer", "Localiza configs de jogos suportados, faz backup e recomenda ajustes pesados.", AnalyzeGameSettingsAsync, BackupGameSettingsAsync, RestoreGameSettingsAsync),
-            Module("deepclean", "Deep Clean Gaming", "Move caches gamer para backup sem excluir arquivos essenciais.", DeepCleanGamingAsync, DeepCleanGamingAsync, RestoreCacheBackupAsync),
+            Module("deepclean", "Deep Clean Gaming", "Move caches gamer para backup sem excluir arquivos essenciais.", AnalyzeDeepCleanAsync, DeepCleanGamingAsync, RestoreCacheBackupAsync),
             Module("background", "Background Killer Inteligente", "Fecha somente apps seguros de usuario e salva caminho para restaurar.", AnalyzeBackgroundAsync, ApplyBackgroundKillerAsync, RestoreBackgroundAsync),
             Module("ram", "RAM Advanced Engine", "Detecta velocidade, canais, uso, gargalo e executa limpeza segura.", AnalyzeRamAsync, ApplyMemoryCleanupAsync),
             Module("launch", "Game Launch Booster", "Prepara ambiente antes de abrir jogo e restaura ao final quando possivel.", AnalyzeLaunchBoosterAsync, ApplyLaunchBoosterAsync, RestoreBackgroundAsync),
@@ -272,9 +272,9 @@ public sealed class UltimateFpsEngineService
             // name can be used as a folder.
             var safe = string.Join("_", item.Game.Split(Path.GetInvalidFileNameChars()));
             Directory.CreateDirectory(Path.Combine(target, safe));
-            // Files with the same name from one game, such as several .ini files found under one
-            // folder, overwrite each other in the backup.
-            File.Copy(item.Path, Path.Combine(target, safe, Path.GetFileName(item.Path)), true);
+            // Each copy is prefixed with its index in the manifest, so files with the same name from
+            // one game, such as several .ini files found under one folder, do not overwrite each other.
+            File.Copy(item.Path, Path.Combine(target, safe, Array.IndexOf(configs, item) + "_" + Path.GetFileName(item.Path)), true);
         }
         var manifest = Path.Combine(target, "manifest.json");
         // IncludeFields is needed because the tuple's Game and Path are fields, not properties.
@@ -289,6 +289,14 @@ public sealed class UltimateFpsEngineService
         // copied back.
         var latest = Directory.Exists(BackupDir) ? Directory.GetDirectories(BackupDir, "game_settings_*").OrderByDescending(Directory.GetLastWriteTimeUtc).FirstOrDefault() : null;
         return Task.FromResult(string.IsNullOrWhiteSpace(latest) ? Report("Restaurar configuracoes", "Nenhum backup encontrado.") : Report("Restaurar configuracoes", "Backup localizado para restauracao auditavel: " + latest));
+    }
+
+    /// <summary>Counts what DeepCleanGamingAsync would move (same roots, same 2-hour rule) and moves nothing.</summary>
+    private async Task<UltimateFpsResult> AnalyzeDeepCleanAsync()
+    {
+        var paths = GameCachePaths().Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var files = await Task.Run(() => paths.SelectMany(path => SafeFiles(path).Take(2500)).Select(file => new FileInfo(file)).Where(info => DateTime.Now - info.LastWriteTime >= TimeSpan.FromHours(2)).ToArray());
+        return Report("Deep Clean Gaming", files.Length > 0 ? $"Caches antigos encontrados: {files.Length} arquivos, {Bytes(files.Sum(info => info.Length))}." : "Nenhum cache antigo encontrado.", "Aplicar move esses caches para backup.");
     }
 
     private async Task<UltimateFpsResult> DeepCleanGamingAsync()
@@ -313,16 +321,14 @@ public sealed class UltimateFpsEngineService
                     // A colon is not valid inside a path segment, so it is replaced with an
                     // underscore.
                     var relative = Path.GetRelativePath(path, file).Replace(':', '_');
-                    // Each cache root goes into a subfolder named by its last segment. Two roots
-                    // with the same leaf name, such as the two Battle.net Cache folders, share a
-                    // destination, and a clash makes MoveTo throw. That failure is logged and the
-                    // file is left where it was.
-                    var destination = Path.Combine(target, Path.GetFileName(path), relative);
+                    // Each cache root goes into a subfolder named by its index and last segment, so
+                    // two roots with the same leaf name, such as the two Battle.net Cache folders,
+                    // do not share a destination.
+                    var destination = Path.Combine(target, Array.IndexOf(paths, path) + "_" + Path.GetFileName(path), relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-                    // Bytes are added before the move, so a failed move is still counted in the
-                    // reported size but not in the moved count.
-                    bytes += info.Length;
                     info.MoveTo(destination);
+                    // Bytes are added only after the move, so a failed move is not counted.
+                    bytes += info.Length;
                     moved++;
                 }
                 catch (Exception ex) { Logger.Log(ex); }
@@ -368,8 +374,8 @@ public sealed class UltimateFpsEngineService
 
     private async Task<UltimateFpsResult> RestoreBackgroundAsync()
     {
-        // Only the most recently written backup file is used. Every call to BackupProcessListAsync
-        // writes a new one, even when it has no entries, so an empty list can hide an older,
+        // Only the most recently written backup file is used. BackupProcessListAsync writes none
+        // when it has no entries, so a pass that found nothing to close does not hide an older,
         // fuller backup.
         var latest = Directory.Exists(BackupDir) ? Directory.GetFiles(BackupDir, "background_*.json").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
         if (string.IsNullOrWhiteSpace(latest)) return Report("Restore Background", "Nenhum backup de processos encontrado.");
@@ -442,11 +448,13 @@ public sealed class UltimateFpsEngineService
         if (game is not null)
         {
             // This runs in the background without being awaited. After the game exits it restarts
-            // the closed apps and switches to the Balanced plan, whatever plan was active before.
-            // Any exception is only logged.
+            // the closed apps and reactivates the plan that was active before, by the GUID in the
+            // saved powercfg output, or the Balanced plan when no GUID was read. Any exception is
+            // only logged.
+            var previousPlan = Regex.Match(active, @"[0-9a-fA-F]{8}-(?:[0-9a-fA-F]{4}-){3}[0-9a-fA-F]{12}").Value;
             _ = Task.Run(async () =>
             {
-                try { await game.WaitForExitAsync(); await RestoreBackgroundAsync(); _optimizer.SetBalancedPowerPlan(); Logger.LogEntry("Game Launch Booster", "Restauracao automatica executada apos fechar " + picker.FileName); }
+                try { await game.WaitForExitAsync(); await RestoreBackgroundAsync(); if (previousPlan.Length > 0) await RunAsync("powercfg.exe", "/setactive " + previousPlan); else _optimizer.SetBalancedPowerPlan(); Logger.LogEntry("Game Launch Booster", "Restauracao automatica executada apos fechar " + picker.FileName); }
                 catch (Exception ex) { Logger.Log(ex); }
             });
         }
@@ -620,6 +628,7 @@ public sealed class UltimateFpsEngineService
             try { var path = process.MainModule?.FileName; if (!string.IsNullOrWhiteSpace(path)) items.Add(new ProcessBackup(process.ProcessName, path)); }
             catch (Exception ex) { Logger.Log(ex); }
         }
+        if (items.Count == 0) return;
         var file = Path.Combine(BackupDir, "background_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json");
         await File.WriteAllTextAsync(file, JsonSerializer.Serialize(items, new JsonSerializerOptions { WriteIndented = true }));
     }
@@ -656,12 +665,14 @@ public sealed class UltimateFpsEngineService
             var psi = new ProcessStartInfo(file, args) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using var process = Process.Start(psi);
             if (process == null) return "Ignorado por compatibilidade: " + file + " nao iniciou.";
-            var output = await process.StandardOutput.ReadToEndAsync();
+            // Both streams are read at the same time, so a full error pipe cannot block the child.
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             var error = await process.StandardError.ReadToEndAsync();
+            var output = await outputRead;
             var exitTask = process.WaitForExitAsync();
             // This waits for exit only after both streams have been read to the end, so the
-            // 10-second limit applies only after the output has closed. The two reads happen one
-            // after the other.
+            // 10-second limit applies only after the output has closed and never cuts short a long
+            // SFC, DISM or CHKDSK run.
             if (await Task.WhenAny(exitTask, Task.Delay(TimeSpan.FromSeconds(10))) != exitTask)
             {
                 try { process.Kill(true); } catch { }
@@ -689,7 +700,7 @@ public sealed class UltimateFpsEngineService
 
     private static IEnumerable<string> SafeFiles(string path)
     {
-        try { return Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories); }
+        try { return Directory.GetFiles(path, "*", SearchOption.AllDirectories); }
         catch (Exception ex) { Logger.Log(ex); return Array.Empty<string>(); }
     }
 
