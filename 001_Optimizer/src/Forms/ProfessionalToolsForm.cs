@@ -255,9 +255,9 @@ public sealed class ProfessionalToolsForm : UserControl
         result = NormalizeUserResult(result);
         _progress.Value = 100;
         _progress.Caption = result.Succeeded ? "Concluido" : "Parcial";
-        // Restore always stores false, and so does an apply that threw or failed. Only a
-        // tool-reported success of an apply stores true.
-        _state.SetEnabled(tool.Id, !restore && appliedByTool);
+        // Only a tool-reported success changes the stored state: an apply stores true and a
+        // restore stores false. A run that threw or failed leaves the state as it was.
+        if (appliedByTool) _state.SetEnabled(tool.Id, !restore);
         Append($"{tool.Name}{Environment.NewLine}{result.Message}");
         SetStatus(result.Succeeded ? "Concluido." : "Concluido parcialmente.", true);
         _apply.Enabled = _restore.Enabled = true;

@@ -28,6 +28,7 @@ public sealed class ProfessionalToolsService
         var registryTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var commandTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var cleanerTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var coveredIds = new HashSet<string>();
         var tools = new List<ProfessionalTool>();
 
         void Add(ProfessionalTool tool)
@@ -47,12 +48,14 @@ public sealed class ProfessionalToolsService
             // rejected for a duplicate Id or Name still takes its keys, and no later tool can
             // write them. A change survives only if no earlier RegistryTool call in this method
             // listed the same hive, subkey and value name, compared case-insensitively.
+            // A tool left with no change of its own gets neither the FPS preset nor a registry restore.
             var unique = changes.Where(c => registryTargets.Add(c.Key)).ToArray();
-            return Tool(id, category, name, description, admin, () => ApplyRegistryAsync(id, unique), () => RestoreRegistryAsync(id));
+            if (unique.Length == 0) coveredIds.Add(id);
+            return Tool(id, category, name, description, admin, () => ApplyRegistryAsync(id, unique), unique.Length == 0 ? NoRestoreAsync : () => RestoreRegistryAsync(id));
         }
 
         ProfessionalTool ProcessTool(string id, string category, string name, string description, string file, string args, bool admin,
-            string restoreFile = "", string restoreArgs = "")
+            string restoreFile = "", string restoreArgs = "", TimeSpan? timeout = null)
         {
             // A second tool with the same file and arguments gets an empty Id, so Add drops it.
             // Only the first registration of a command appears in the list.
@@ -64,7 +67,7 @@ public sealed class ProfessionalToolsService
                 name,
                 description,
                 admin,
-                () => RunProcessAsync(file, args),
+                () => RunProcessAsync(file, args, timeout),
                 string.IsNullOrWhiteSpace(restoreFile)
                     ? NoRestoreAsync
                     : () => RunProcessAsync(restoreFile, restoreArgs));
@@ -135,8 +138,8 @@ public sealed class ProfessionalToolsService
             () => Task.FromResult(new ProfessionalToolResult(_optimizer.SetUltimatePerformancePowerPlan(), "Plano Ultimate Performance solicitado.")),
             () => Task.FromResult(new ProfessionalToolResult(_optimizer.SetBalancedPowerPlan(), "Plano Balanceado solicitado."))));
         Add(PowerSettingTool("cpu.parking", "CPU", "CPU Parking Manager", "Ajusta estacionamento de nucleos do plano atual.", "SUB_PROCESSOR", "CPMINCORES", "100"));
-        Add(RegistryTool("cpu.foreground", "CPU", "Foreground Boost", "Prioriza aplicacoes em primeiro plano.", false,
-            R(RegistryHive.CurrentUser, @"Control Panel\Desktop", "Win32PrioritySeparation", RegistryValueKind.DWord, 38)));
+        Add(RegistryTool("cpu.foreground", "CPU", "Foreground Boost", "Prioriza aplicacoes em primeiro plano.", true,
+            R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", RegistryValueKind.DWord, 38)));
         Add(PowerSettingTool("cpu.scheduler", "CPU", "Scheduler Optimizer", "Ajusta boost do processador no plano atual.", "SUB_PROCESSOR", "PERFBOOSTMODE", "2"));
         Add(PowerSettingTool("cpu.epp", "CPU", "CPU EPP Max Performance", "Forca Energy Performance Preference para desempenho no AC.", "SUB_PROCESSOR", "PERFEPP", "0"));
         Add(PowerSettingTool("cpu.boost-policy", "CPU", "CPU Boost Policy Max", "Forca politica de boost do processador em 100 no AC.", "SUB_PROCESSOR", "PERFBOOSTPOL", "100"));
@@ -149,8 +152,8 @@ public sealed class ProfessionalToolsService
             return Task.FromResult(ProfessionalToolResult.Ok("Working set limpo com seguranca."));
         }, NoRestoreAsync));
         Add(CleanerTool("memory.temp", "Memory", "Temporary Memory Cleaner", "Move temporarios antigos para backup.", Path.GetTempPath()));
-        Add(RegistryTool("memory.compression", "Memory", "Memory Compression Manager", "Mantem comportamento padrao/seguro de compressao de memoria.", true,
-            R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "FeatureSettingsOverride", RegistryValueKind.DWord, 0)));
+        Add(ProcessTool("memory.compression", "Memory", "Memory Compression Manager", "Mantem comportamento padrao/seguro de compressao de memoria.",
+            "powershell.exe", "-NoProfile -Command \"Enable-MMAgent -MemoryCompression\"", true));
         Add(RegistryTool("memory.no-clear-pagefile", "Memory", "No Clear Pagefile Shutdown", "Evita limpeza lenta do pagefile no desligamento.", true,
             R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "ClearPageFileAtShutdown", RegistryValueKind.DWord, 0)));
         Add(RegistryTool("memory.disable-paging-executive", "Memory", "Kernel Memory Residency", "Mantem partes do kernel em RAM em PCs com memoria suficiente.", true,
@@ -331,10 +334,10 @@ public sealed class ProfessionalToolsService
         Add(InfoTool("windows.system", "Windows", "System Information", "Mostra resumo do sistema.", SystemInfoAsync));
         Add(InfoTool("windows.drivers", "Windows", "Installed Drivers", "Lista drivers instalados.", () => RunProcessAsync("driverquery.exe", "/v /fo list")));
         Add(InfoTool("windows.updates", "Windows", "Installed Updates", "Lista updates instalados.", () => RunProcessAsync("powershell.exe", "-NoProfile -Command \"Get-HotFix | Sort-Object InstalledOn -Descending | Select-Object -First 80 | Format-Table -AutoSize\"")));
-        Add(ProcessTool("tools.sfc", "Ferramentas", "SFC Scan", "Executa sfc /scannow.", "sfc.exe", "/scannow", true));
+        Add(ProcessTool("tools.sfc", "Ferramentas", "SFC Scan", "Executa sfc /scannow.", "sfc.exe", "/scannow", true, timeout: TimeSpan.FromHours(2)));
         Add(ProcessTool("tools.dism-check", "Ferramentas", "DISM Health Check", "Verifica imagem Windows.", "Dism.exe", "/Online /Cleanup-Image /CheckHealth", true));
-        Add(ProcessTool("tools.dism-restore", "Ferramentas", "DISM Restore Health", "Repara imagem Windows.", "Dism.exe", "/Online /Cleanup-Image /RestoreHealth", true));
-        Add(ProcessTool("tools.chkdsk", "Ferramentas", "CHKDSK", "Executa CHKDSK somente leitura.", "chkdsk.exe", "C:", true));
+        Add(ProcessTool("tools.dism-restore", "Ferramentas", "DISM Restore Health", "Repara imagem Windows.", "Dism.exe", "/Online /Cleanup-Image /RestoreHealth", true, timeout: TimeSpan.FromHours(2)));
+        Add(ProcessTool("tools.chkdsk", "Ferramentas", "CHKDSK", "Executa CHKDSK somente leitura.", "chkdsk.exe", "C:", true, timeout: TimeSpan.FromHours(2)));
         Add(Tool("tools.explorer", "Ferramentas", "Reiniciar Explorer", "Reinicia explorer.exe.", false, RestartExplorerAsync, NoRestoreAsync));
         Add(ProcessTool("tools.audio", "Ferramentas", "Reiniciar Audio", "Reinicia servico de audio.", "cmd.exe", "/c net stop audiosrv && net start audiosrv", true));
         Add(Tool("tools.network", "Ferramentas", "Reiniciar Rede", "Renova lease de rede.", false, () => RunProcessAsync("cmd.exe", "/c ipconfig /flushdns && ipconfig /release && ipconfig /renew"), NoRestoreAsync));
@@ -345,7 +348,7 @@ public sealed class ProfessionalToolsService
 
         // The FPS preset is attached after deduplication, so the duplicate checks see each tool's
         // own Apply and not the wrapped one.
-        _cachedTools = tools.Select(WithFpsFoundation).ToArray();
+        _cachedTools = tools.Select(t => coveredIds.Contains(t.Id) ? t : WithFpsFoundation(t)).ToArray();
         return _cachedTools;
     }
 
@@ -391,11 +394,11 @@ public sealed class ProfessionalToolsService
             Apply = async () =>
             {
                 // The tool's own action runs first. The preset runs even if that action fails, and
-                // the result counts as success if either step succeeded.
+                // only the tool's own result decides success.
                 var specific = await tool.Apply();
                 var fps = _optimizer.ApplyFpsFoundationPreset();
                 return new ProfessionalToolResult(
-                    specific.Succeeded || fps.Succeeded,
+                    specific.Succeeded,
                     specific.Message + Environment.NewLine + "FPS base: " + fps.Message);
             }
         };
@@ -416,7 +419,7 @@ public sealed class ProfessionalToolsService
             tool.Id.Contains("diagnostics", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        if (tool.Id is "windows.system" or "windows.drivers" or "windows.updates" or "network.ping" or "network.mtu" or "input.diagnostics")
+        if (tool.Id is "windows.system" or "windows.drivers" or "windows.updates" or "network.ping" or "network.mtu" or "input.diagnostics" or "windows.restore-point")
             return false;
 
         // Category matching is by substring, so "GPU / NVIDIA" and "Mouse & Keyboard" both match.
@@ -453,8 +456,8 @@ public sealed class ProfessionalToolsService
             var set = await RunProcessAsync("powercfg.exe", $"/setacvalueindex SCHEME_CURRENT {subgroup} {setting} {value}");
             // The scheme is re-activated so the new index takes effect now.
             var active = await RunProcessAsync("powercfg.exe", "/setactive SCHEME_CURRENT");
-            // This counts as success if either powercfg step ran, and both messages are shown.
-            return new ProfessionalToolResult(set.Succeeded || active.Succeeded, set.Message + Environment.NewLine + active.Message);
+            // This counts as success only if both powercfg steps ran, and both messages are shown.
+            return new ProfessionalToolResult(set.Succeeded && active.Succeeded, set.Message + Environment.NewLine + active.Message);
         }, () => RestorePowerAsync(id));
 
     /// <summary>
@@ -483,22 +486,26 @@ public sealed class ProfessionalToolsService
 
     /// <summary>
     /// The old values are saved to disk before any write, so a partial failure can still be
-    /// restored. An empty change list writes no backup file, which means Restore later finds
-    /// nothing for that Id.
+    /// restored. An empty change list writes no backup file, and such a tool's Restore has nothing
+    /// to undo.
     /// </summary>
     private static async Task<ProfessionalToolResult> ApplyRegistryAsync(string id, IReadOnlyList<RegistryChange> changes)
     {
         if (changes.Count == 0) return ProfessionalToolResult.Ok("Funcao ja coberta por outro ajuste; nada duplicado foi aplicado.");
         Directory.CreateDirectory(BackupDir);
-        // The backup captures whatever is in the registry now. Applying twice means the newest
-        // backup holds the values that were already tweaked.
+        // The backup captures whatever is in the registry now. When every value already holds its
+        // target, the tool was applied before, so the newest backup, which holds the values from
+        // before that apply, is kept instead.
         var backup = new RegistryBackup(DateTime.Now, changes.Select(ReadRegistryValue).ToArray());
         // The file name has one-second resolution. Two applies of the same tool within one second
         // write to the same file, and the second backup replaces the first.
         var path = Path.Combine(BackupDir, $"{id}_{DateTime.Now:yyyyMMdd_HHmmss}.json");
-        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(backup, new JsonSerializerOptions { WriteIndented = true }));
+        var newest = Directory.GetFiles(BackupDir, $"{id}_*.json").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+        if (newest != null && backup.Values.Select((v, i) => Equals(Convert.ToString(v.Value), Convert.ToString(changes[i].Value))).All(same => same)) path = newest;
+        else await File.WriteAllTextAsync(path, JsonSerializer.Serialize(backup, new JsonSerializerOptions { WriteIndented = true }));
         var ok = 0;
         var skipped = 0;
+        var failed = 0;
         foreach (var change in changes)
         {
             try
@@ -524,10 +531,12 @@ public sealed class ProfessionalToolsService
             {
                 Logger.Log(ex);
                 skipped++;
+                failed++;
             }
         }
-        // This always returns Ok. Failures show only in the skipped count.
-        return ProfessionalToolResult.Ok($"Compatibilidade: {ok} aplicado(s), {skipped} ignorado(s). Backup: {path}");
+        // Failed writes are shown in the skipped count. The result fails only when writes failed
+        // and none was applied.
+        return new ProfessionalToolResult(ok > 0 || failed == 0, $"Compatibilidade: {ok} aplicado(s), {skipped} ignorado(s). Backup: {path}");
     }
 
     private static async Task<ProfessionalToolResult> RestoreRegistryAsync(string id)
@@ -539,6 +548,7 @@ public sealed class ProfessionalToolsService
         if (string.IsNullOrWhiteSpace(file)) return ProfessionalToolResult.Fail("Nenhum backup encontrado.");
         var backup = JsonSerializer.Deserialize<RegistryBackup>(await File.ReadAllTextAsync(file));
         if (backup == null) return ProfessionalToolResult.Fail("Backup invalido.");
+        var failed = 0;
         foreach (var value in backup.Values)
         {
             try
@@ -552,9 +562,9 @@ public sealed class ProfessionalToolsService
                 if (value.Exists) key?.SetValue(value.Name, RestoredValue(value), value.Kind);
                 else key?.DeleteValue(value.Name, false);
             }
-            catch (Exception ex) { Logger.Log(ex); }
+            catch (Exception ex) { Logger.Log(ex); failed++; }
         }
-        return ProfessionalToolResult.Ok("Backup restaurado: " + file);
+        return new ProfessionalToolResult(failed == 0, (failed == 0 ? "Backup restaurado: " : $"{failed} valor(es) nao restaurado(s). Backup: ") + file);
     }
 
     /// <summary>
@@ -620,8 +630,8 @@ public sealed class ProfessionalToolsService
                         // target\DXCache\a\b.bin.
                         var dest = Path.Combine(target, Path.GetFileName(root), Path.GetRelativePath(root, file).Replace(':', '_'));
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                        bytes += info.Length;
                         info.MoveTo(dest);
+                        bytes += info.Length;
                         moved++;
                     }
                     catch (Exception ex) { Logger.Log(ex); }
@@ -642,20 +652,22 @@ public sealed class ProfessionalToolsService
     }
 
     /// <summary>
-    /// An unreadable root yields no files instead of failing the whole cleaner. Errors raised
-    /// later, during enumeration, are not caught here.
+    /// Each folder is listed on its own, so an unreadable root or subfolder yields no files of its
+    /// own instead of failing the whole cleaner, and the other folders are still walked.
     /// </summary>
     private static IEnumerable<string> SafeFiles(string root)
     {
-        try { return Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories); }
-        catch (Exception ex) { Logger.Log(ex); return Array.Empty<string>(); }
+        string[] files, folders;
+        try { files = Directory.GetFiles(root); folders = Directory.GetDirectories(root); }
+        catch (Exception ex) { Logger.Log(ex); yield break; }
+        foreach (var file in files.Concat(folders.SelectMany(SafeFiles))) yield return file;
     }
 
     /// <summary>
-    /// Every outcome, including a nonzero exit code, a timeout or an exception, is returned as Ok
-    /// with a message. Callers cannot detect failure from Succeeded.
+    /// Compatibility skips (not Windows, command missing) are returned as Ok with a message. A
+    /// nonzero exit code, a timeout or an exception is returned as a failure.
     /// </summary>
-    private static async Task<ProfessionalToolResult> RunProcessAsync(string file, string args)
+    private static async Task<ProfessionalToolResult> RunProcessAsync(string file, string args, TimeSpan? timeout = null)
     {
         try
         {
@@ -675,29 +687,29 @@ public sealed class ProfessionalToolsService
             var outputTask = process.StandardOutput.ReadToEndAsync();
             var errorTask = process.StandardError.ReadToEndAsync();
             var exitTask = process.WaitForExitAsync();
-            // Each command gets 12 seconds. Long scans such as sfc or DISM RestoreHealth hit this
-            // limit and are killed.
-            var completed = await Task.WhenAny(exitTask, Task.Delay(TimeSpan.FromSeconds(12)));
+            // Each command gets 12 seconds unless the caller passes a longer bound, as the long scans
+            // such as sfc or DISM RestoreHealth do.
+            var completed = await Task.WhenAny(exitTask, Task.Delay(timeout ?? TimeSpan.FromSeconds(12)));
             if (completed != exitTask)
             {
                 // Kill(true) ends the whole process tree, including programs that cmd.exe started.
                 try { process.Kill(true); }
                 catch (Exception ex) { Logger.Log(ex); }
-                return ProfessionalToolResult.Ok(file + " ignorado por tempo limite de seguranca.");
+                return ProfessionalToolResult.Fail(file + " ignorado por tempo limite de seguranca.");
             }
             // The output is awaited only after exit, when both streams are complete.
             var output = await outputTask;
             var error = await errorTask;
             var text = (output + Environment.NewLine + error).Trim();
             if (process.ExitCode == 0) return ProfessionalToolResult.Ok(string.IsNullOrWhiteSpace(text) ? file + " concluido." : text);
-            return ProfessionalToolResult.Ok(string.IsNullOrWhiteSpace(text)
+            return ProfessionalToolResult.Fail(string.IsNullOrWhiteSpace(text)
                 ? file + " ignorado por compatibilidade neste PC."
                 : "Ignorado por compatibilidade neste PC:" + Environment.NewLine + text);
         }
         catch (Exception ex)
         {
             Logger.Log(ex);
-            return ProfessionalToolResult.Ok("Ignorado por compatibilidade: " + ex.Message);
+            return ProfessionalToolResult.Fail("Ignorado por compatibilidade: " + ex.Message);
         }
     }
 
@@ -714,7 +726,7 @@ public sealed class ProfessionalToolsService
             Process.Start(new ProcessStartInfo(target, args) { UseShellExecute = true });
             return Task.FromResult(ProfessionalToolResult.Ok("Aberto: " + target));
         }
-        catch (Exception ex) { Logger.Log(ex); return Task.FromResult(ProfessionalToolResult.Ok("Ignorado por compatibilidade: " + ex.Message)); }
+        catch (Exception ex) { Logger.Log(ex); return Task.FromResult(ProfessionalToolResult.Fail("Ignorado por compatibilidade: " + ex.Message)); }
     }
 
     private static Task<ProfessionalToolResult> NetworkInfoAsync()
@@ -809,13 +821,16 @@ public sealed class ProfessionalToolsService
     }
 
     /// <summary>
-    /// Imports the newest .pow file saved for this Id.
+    /// Imports the newest .pow file saved for this Id under a new GUID and makes that scheme the
+    /// active one. The changed scheme stays in the list.
     /// </summary>
     private static async Task<ProfessionalToolResult> RestorePowerAsync(string id)
     {
         var file = Directory.Exists(BackupDir) ? Directory.GetFiles(BackupDir, id + "_*.pow").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
         if (string.IsNullOrWhiteSpace(file)) return ProfessionalToolResult.Fail("Nenhum backup de energia encontrado.");
-        return await RunProcessAsync("powercfg.exe", "-import \"" + file + "\"");
+        var guid = Guid.NewGuid().ToString();
+        var imported = await RunProcessAsync("powercfg.exe", "-import \"" + file + "\" " + guid);
+        return imported.Succeeded ? await RunProcessAsync("powercfg.exe", "/setactive " + guid) : imported;
     }
 
     private static Task<ProfessionalToolResult> NoRestoreAsync() =>
