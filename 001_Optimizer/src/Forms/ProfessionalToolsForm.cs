@@ -133,7 +133,8 @@ public sealed class ProfessionalToolsForm : UserControl
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             FensavanTheme.DrawPremiumPanel(e.Graphics, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 8);
-            TextRenderer.DrawText(e.Graphics, title, FensavanTheme.FontBody(8.3f, FontStyle.Bold), new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
+            using var titleFont = FensavanTheme.FontBody(8.3f, FontStyle.Bold);
+            TextRenderer.DrawText(e.Graphics, title, titleFont, new Rectangle(12, 9, panel.Width - 24, 18), FensavanTheme.Text, TextFormatFlags.EndEllipsis);
         };
         content.BackColor = FensavanTheme.Field;
         panel.Controls.Add(content);
@@ -255,9 +256,10 @@ public sealed class ProfessionalToolsForm : UserControl
         result = NormalizeUserResult(result);
         _progress.Value = 100;
         _progress.Caption = result.Succeeded ? "Concluido" : "Parcial";
-        // Only a tool-reported success changes the stored state: an apply stores true and a
-        // restore stores false. A run that threw or failed leaves the state as it was.
-        if (appliedByTool) _state.SetEnabled(tool.Id, !restore);
+        // Only a tool-reported success of an apply stores true, and an apply that threw or failed
+        // stores false. A restore stores false only when it succeeded; one that threw or failed
+        // leaves the state as it was.
+        if (!restore || appliedByTool) _state.SetEnabled(tool.Id, !restore && appliedByTool);
         Append($"{tool.Name}{Environment.NewLine}{result.Message}");
         SetStatus(result.Succeeded ? "Concluido." : "Concluido parcialmente.", true);
         _apply.Enabled = _restore.Enabled = true;

@@ -698,10 +698,16 @@ public sealed class UltimateFpsEngineService
         catch (Exception ex) { Logger.Log(ex); return Report("Assistente", "Ignorado por compatibilidade: " + ex.Message); }
     }
 
+    /// <summary>
+    /// Each folder is listed on its own, so an unreadable folder yields no files of its own and the
+    /// other folders are still walked.
+    /// </summary>
     private static IEnumerable<string> SafeFiles(string path)
     {
-        try { return Directory.GetFiles(path, "*", SearchOption.AllDirectories); }
-        catch (Exception ex) { Logger.Log(ex); return Array.Empty<string>(); }
+        string[] files, folders;
+        try { files = Directory.GetFiles(path); folders = Directory.GetDirectories(path); }
+        catch (Exception ex) { Logger.Log(ex); yield break; }
+        foreach (var file in files.Concat(folders.SelectMany(SafeFiles))) yield return file;
     }
 
     private static UltimateFpsResult Report(string title, params string[] lines)
