@@ -28,7 +28,7 @@ public class MainFormTests
     public void Sidebar_HasOneEntryForEachPageOfTheSwitch()
     {
         var items = (string[])typeof(AnimatedPanel).GetField("Items", Private)!.GetValue(null)!;
-        var source = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../001_Optimizer/src/Forms/MainForm.cs"));
+        var source = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../Optimizer/src/Forms/MainForm.cs"));
         var switchBody = source.Substring(source.IndexOf("switch (e)"), source.IndexOf("default:") - source.IndexOf("switch (e)"));
         // Each group of case labels opens one page through one Show method.
         var groups = Regex.Matches(switchBody, @"((?:case ""[^""]+"":\s*)+)(Show\w+)\(\)")
