@@ -173,9 +173,9 @@ public sealed class ProfessionalToolsForm : UserControl
         {
             // Compatibility is checked again for each row. A non-blank message from the service
             // replaces the Aplicado / Nao aplicado text in the Status column.
-            _service.IsCompatible(t, out var local);
+            _service.IsCompatible(t, out var reason);
             var enabled = _state.GetEnabled(t.Id);
-            var status = string.IsNullOrWhiteSpace(local) ? (enabled ? "Aplicado" : "Nao aplicado") : local;
+            var status = string.IsNullOrWhiteSpace(reason) ? (enabled ? "Aplicado" : "Nao aplicado") : reason;
             var item = new ListViewItem(t.Name) { Tag = t };
             item.SubItems.Add(status);
             item.SubItems.Add(t.RequiresAdmin ? "Sim" : "Nao");
@@ -204,8 +204,8 @@ public sealed class ProfessionalToolsForm : UserControl
     {
         var tool = SelectedTool();
         if (tool == null) { _status.Text = "Selecione uma funcao."; return; }
-        _service.IsCompatible(tool, out var local);
-        _status.Text = string.IsNullOrWhiteSpace(local) ? tool.Description : $"{tool.Description} | {local}";
+        _service.IsCompatible(tool, out var reason);
+        _status.Text = string.IsNullOrWhiteSpace(reason) ? tool.Description : $"{tool.Description} | {reason}";
     }
 
     private async Task RunSelectedAsync(bool restore)
@@ -214,8 +214,8 @@ public sealed class ProfessionalToolsForm : UserControl
         if (tool == null) { SetStatus("Selecione uma funcao antes de executar.", false); return; }
         // When the tool is incompatible, its message is shown and nothing runs. A compatible admin
         // tool may still return a note, which is logged before running.
-        if (!_service.IsCompatible(tool, out var local)) { SetStatus(local, false); return; }
-        if (tool.RequiresAdmin && !string.IsNullOrWhiteSpace(local)) Append($"{tool.Name}: {local}");
+        if (!_service.IsCompatible(tool, out var reason)) { SetStatus(reason, false); return; }
+        if (tool.RequiresAdmin && !string.IsNullOrWhiteSpace(reason)) Append($"{tool.Name}: {reason}");
         // Both buttons stay disabled until the run ends, so a second apply or restore cannot start
         // meanwhile. Exceptions are caught below, so the buttons are always re-enabled.
         _apply.Enabled = _restore.Enabled = false;

@@ -192,7 +192,7 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
     {
         var hardware = HardwareMonitor.Instance;
         var (_, freeBytes) = hardware.GetRamInfo();
-        var engine = _engine.GetSnapshot();
+        var engineSnapshot = _engine.GetSnapshot();
         // Processes whose stats throw map to 0 MB in ToProcessInfo, and this filter drops them. It
         // also drops any process under 1 MB, because that MB value rounds down to 0. The rest are
         // ordered by memory, then by CPU time, and only the top 30 are kept.
@@ -213,7 +213,7 @@ h1{color:#46bea8}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px
             (int)Math.Round(hardware.GetRamUsagePercent()),
             (long)(freeBytes / 1024 / 1024),
             running.Length,
-            engine.Score,
+            engineSnapshot.Score,
             processes);
     }
 

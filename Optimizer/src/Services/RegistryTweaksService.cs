@@ -209,27 +209,27 @@ public sealed class RegistryTweaksService
                 : new OptimizationActionResult(false, string.Empty);
 
             // Counts as success if a single value was written or the preset succeeded.
-            var fullyApplied = appliedCount > 0 || fpsResult.Succeeded;
+            var succeeded = appliedCount > 0 || fpsResult.Succeeded;
             // The denominator is every value of the tweak, skipped ones included.
-            var skippedText = $"{appliedCount}/{tweak.Values.Count} registros aplicados.";
+            var message = $"{appliedCount}/{tweak.Values.Count} registros aplicados.";
             if (fpsResult.Succeeded)
             {
-                skippedText += " " + fpsResult.Message;
+                message += " " + fpsResult.Message;
             }
             if (skipped.Count > 0)
             {
                 // At most three pending items are listed and the rest are only counted: five skips
                 // show three entries plus " (+2)".
-                skippedText += " Pendencias: " + string.Join("; ", skipped.Take(3));
+                message += " Pendencias: " + string.Join("; ", skipped.Take(3));
             }
             if (skipped.Count > 3)
             {
-                skippedText += $" (+{skipped.Count - 3})";
+                message += $" (+{skipped.Count - 3})";
             }
 
-            skippedText += " Backup criado.";
+            message += " Backup criado.";
             Utils.Logger.LogEntry("RegistryTweak", $"Applied {tweak.Name}. Registry: {appliedCount}/{tweak.Values.Count}. Foundation: {fpsResult.Succeeded}. Backup: {backupPath}");
-            return new TweakActionResult(fullyApplied, skippedText, backupPath);
+            return new TweakActionResult(succeeded, message, backupPath);
         }
         catch (UnauthorizedAccessException)
         {

@@ -131,8 +131,8 @@ public sealed class UltimateFpsEngineService
             "Sistema preparado com perfil gamer " + MagicModeName(mode) + ". Etapas reais OK: " + successfulRealSteps + "/" + realSteps.Count + ".");
         // File names are timestamped to the second, so two runs within the same second overwrite
         // each other.
-        var report_path = Path.Combine(ReportDir, "magic_fps_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json");
-        await File.WriteAllTextAsync(report_path, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+        var reportPath = Path.Combine(ReportDir, "magic_fps_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json");
+        await File.WriteAllTextAsync(reportPath, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
         Report("Perfil gamer criado.");
         return report;
     }
@@ -167,11 +167,11 @@ public sealed class UltimateFpsEngineService
         await Task.Delay(50);
         var cpu = _hardware.GetProcessorName();
         var gpu = _hardware.GetGpuName();
-        var cpuUse = _hardware.GetCpuUsagePercent();
+        _hardware.GetCpuUsagePercent();
         // The first usage read only primes the counter. The second read, after roughly a second,
         // is the one reported.
         await Task.Delay(900);
-        cpuUse = _hardware.GetCpuUsagePercent();
+        var cpuUse = _hardware.GetCpuUsagePercent();
         var gpuUse = _hardware.GetGpuUsagePercent();
         var ram = _hardware.GetRamInfo();
         var ramUse = _hardware.GetRamUsagePercent();
@@ -553,7 +553,6 @@ public sealed class UltimateFpsEngineService
     {
         var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var map = new Dictionary<string, string[]>
         {
             ["GTA V"] = new[] { Path.Combine(docs, "Rockstar Games", "GTA V", "settings.xml") },
