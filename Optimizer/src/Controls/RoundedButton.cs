@@ -23,7 +23,7 @@ public class RoundedButton : Control
 
     public event EventHandler? Clicked;
 
-    public int CornerRadius { get; set; } = 8;
+    public int CornerRadius { get; set; } = UIConstants.ButtonCornerRadius;
 
     public Color BaseColor { get; set; } = FensavanTheme.Field;
 

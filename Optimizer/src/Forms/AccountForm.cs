@@ -192,7 +192,7 @@ public class AccountForm : UserControl
             BaseColor = FensavanTheme.Accent,
             HoverColor = FensavanTheme.AccentHover,
             PressedColor = FensavanTheme.ButtonPressed,
-            CornerRadius = 8,
+            CornerRadius = UIConstants.ButtonCornerRadius,
             ForeColor = System.Drawing.Color.FromArgb(4, 12, 20),
             BackColor = FensavanTheme.Background
         };

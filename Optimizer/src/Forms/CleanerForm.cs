@@ -171,7 +171,7 @@ namespace Optimizer.Forms
                 Text = text,
                 Width = 132,
                 Height = 30,
-                CornerRadius = 8,
+                CornerRadius = UIConstants.ButtonCornerRadius,
                 BaseColor = FensavanTheme.Field,
                 HoverColor = FensavanTheme.ButtonHover,
                 PressedColor = FensavanTheme.ButtonPressed,

@@ -95,7 +95,7 @@ public class ControlsForm : UserControl
     {
         Text = text,
         Dock = DockStyle.Fill,
-        CornerRadius = 8,
+        CornerRadius = UIConstants.ButtonCornerRadius,
         BaseColor = FensavanTheme.Field,
         HoverColor = FensavanTheme.ButtonHover,
         PressedColor = FensavanTheme.ButtonPressed,

@@ -422,7 +422,7 @@ namespace Optimizer.Forms
                 BaseColor = FensavanTheme.Field,
                 HoverColor = FensavanTheme.ButtonHover,
                 PressedColor = FensavanTheme.ButtonPressed,
-                CornerRadius = 8,
+                CornerRadius = UIConstants.ButtonCornerRadius,
                 BackColor = FensavanTheme.Background,
                 Font = FensavanTheme.FontBody(7.4F, FontStyle.Bold)
             };

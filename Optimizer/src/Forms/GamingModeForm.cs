@@ -46,7 +46,7 @@ public sealed class GamingModeForm : UserControl
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 0, 10, 6),
-            CornerRadius = 8,
+            CornerRadius = UIConstants.ButtonCornerRadius,
             BaseColor = FensavanTheme.Field,
             HoverColor = FensavanTheme.ButtonHover,
             PressedColor = FensavanTheme.ButtonPressed,

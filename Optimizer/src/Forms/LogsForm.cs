@@ -71,7 +71,7 @@ public class LogsForm : UserControl
         _lv.Columns[3].Width = Math.Max(320, total - _lv.Columns[0].Width - _lv.Columns[1].Width - _lv.Columns[2].Width);
     }
 
-    private static RoundedButton Button(string text, Color color) => new() { Text = text, CornerRadius = 8, Width = 148, Height = 34, BaseColor = color, HoverColor = ControlPaint.Light(color, 0.12f), PressedColor = ControlPaint.Dark(color, 0.12f), Font = new Font("Segoe UI Variable Text", 8.4f, FontStyle.Bold) };
+    private static RoundedButton Button(string text, Color color) => new() { Text = text, CornerRadius = UIConstants.ButtonCornerRadius, Width = 148, Height = 34, BaseColor = color, HoverColor = ControlPaint.Light(color, 0.12f), PressedColor = ControlPaint.Dark(color, 0.12f), Font = new Font("Segoe UI Variable Text", 8.4f, FontStyle.Bold) };
     /// <summary>
     /// Columns are sized after loading, since Resize may not fire before the list has a real width.
     /// </summary>

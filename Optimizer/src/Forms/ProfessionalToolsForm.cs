@@ -301,7 +301,7 @@ public sealed class ProfessionalToolsForm : UserControl
         Text = text,
         Width = 132,
         Height = 34,
-        CornerRadius = 8,
+        CornerRadius = UIConstants.ButtonCornerRadius,
         BaseColor = FensavanTheme.Field,
         HoverColor = FensavanTheme.ButtonHover,
         PressedColor = FensavanTheme.ButtonPressed,

@@ -94,7 +94,7 @@ public sealed class SmartGoalForm : UserControl
         _button.BaseColor = FensavanTheme.Accent;
         _button.HoverColor = FensavanTheme.AccentHover;
         _button.PressedColor = FensavanTheme.ButtonPressed;
-        _button.CornerRadius = 8;
+        _button.CornerRadius = UIConstants.ButtonCornerRadius;
         _button.ForeColor = Color.FromArgb(2, 9, 12);
         _button.Font = FensavanTheme.FontBody(7.6f, FontStyle.Bold);
         _button.Clicked += (_, _) => UiTask.FireAndForget(ApplyAsync, _button);

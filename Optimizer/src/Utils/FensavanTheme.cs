@@ -395,7 +395,7 @@ namespace Optimizer.Utils
             Text = text,
             Width = 132,
             Height = 34,
-            CornerRadius = 8,
+            CornerRadius = UIConstants.ButtonCornerRadius,
             BaseColor = Field,
             HoverColor = ButtonHover,
             PressedColor = ButtonPressed,
