@@ -13,7 +13,7 @@ public class BackupCenterFormTests
     {
         var dir = Path.Combine(BackupService.Folder, "registry");
         Directory.CreateDirectory(dir);
-        var file = Path.Combine(dir, "monitor_test_" + Guid.NewGuid().ToString("N") + ".reg");
+        var file = Path.Combine(dir, "backup_test_" + Guid.NewGuid().ToString("N") + ".reg");
         File.WriteAllText(file, "Windows Registry Editor Version 5.00");
         File.SetLastWriteTime(file, DateTime.Now.AddMinutes(5));
         try

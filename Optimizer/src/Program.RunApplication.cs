@@ -40,7 +40,7 @@ namespace Optimizer
             using var mutex = new Mutex(true, mutexName, out createdNew);
             if (!createdNew)
             {
-                try { Optimizer.Utils.Logger.Log("Another instance detected, exiting."); } catch {}
+                try { Utils.Logger.Log("Another instance detected, exiting."); } catch {}
                 try { MessageBox.Show("Uma instancia do LanvoTo ja esta em execucao.", "LanvoTo", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch {}
                 return;
             }
@@ -53,7 +53,7 @@ namespace Optimizer
             // cannot raise again.
             Application.ThreadException += (s, e) =>
             {
-                try { Optimizer.Utils.Logger.Log(e.Exception); } catch {}
+                try { Utils.Logger.Log(e.Exception); } catch {}
                 try { MessageBox.Show("Erro inesperado: " + e.Exception.Message, "LanvoTo - Erro", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch {}
             };
 
@@ -62,13 +62,13 @@ namespace Optimizer
             // and reports.
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
             {
-                try { Optimizer.Utils.Logger.Log((e.ExceptionObject as Exception) ?? new Exception("Unhandled exception")); } catch {}
-                try { MessageBox.Show("Erro critico: " + ( (e.ExceptionObject as Exception)?.Message), "LanvoTo - Erro", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch {}
+                try { Utils.Logger.Log((e.ExceptionObject as Exception) ?? new Exception("Unhandled exception")); } catch {}
+                try { MessageBox.Show("Erro critico: " + (e.ExceptionObject as Exception)?.Message, "LanvoTo - Erro", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch {}
             };
 
             TaskScheduler.UnobservedTaskException += (s, e) =>
             {
-                try { Optimizer.Utils.Logger.Log(e.Exception); } catch {}
+                try { Utils.Logger.Log(e.Exception); } catch {}
                 // Marking the exception observed stops it from being escalated when the faulted
                 // task is collected.
                 try { e.SetObserved(); } catch {}
@@ -78,21 +78,21 @@ namespace Optimizer
             {
                 try
                 {
-                    Optimizer.Utils.Logger.Log("Creating MainForm");
-                    var main = new Optimizer.Forms.MainForm();
-                    Optimizer.Utils.Logger.Log("MainForm created, entering Application.Run");
+                    Utils.Logger.Log("Creating MainForm");
+                    var main = new Forms.MainForm();
+                    Utils.Logger.Log("MainForm created, entering Application.Run");
                     Application.Run(main);
-                    Optimizer.Utils.Logger.Log("Application.Run returned");
+                    Utils.Logger.Log("Application.Run returned");
                 }
                 catch (Exception ex)
                 {
-                    Optimizer.Utils.Logger.Log(ex);
+                    Utils.Logger.Log(ex);
                     try { MessageBox.Show("Falha ao iniciar a aplicacao: " + ex.Message, "LanvoTo", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch {}
                 }
             }
             catch (Exception fatal)
             {
-                try { Optimizer.Utils.Logger.Log(fatal); } catch {}
+                try { Utils.Logger.Log(fatal); } catch {}
                 try { MessageBox.Show("Erro critico ao iniciar: " + fatal.Message, "LanvoTo", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch {}
             }
         }

@@ -147,8 +147,8 @@ namespace Optimizer.Forms
                         try { file.Delete(); } catch { }
                         done++;
                         // Updates every 5 files to limit cross-thread Invoke calls, and the result
-                        // is capped at 100 because files can appear after the rescan. E.g. 37 of a
-                        // 200-file total gives 35 * 100 / 200 = 17 at the 35th file.
+                        // is capped at 100 because files can appear after the rescan. E.g. with a
+                        // 200-file total, the 35th file gives 35 * 100 / 200 = 17.
                         if (done % 5 == 0 && !_progress.IsDisposed) _progress.Invoke(() => _progress.Value = Math.Min(100, done * 100 / total));
                     }
                     foreach (var folder in dir.GetDirectories())

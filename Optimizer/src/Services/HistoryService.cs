@@ -66,7 +66,7 @@ public class HistoryService
         }
         catch
         {
-            // A file that can't be read now reaches the callers' catch: GetAll shows an empty
+            // A file that can't be read reaches the callers' catch: GetAll shows an empty
             // list, and AddRecord writes nothing rather than replace the stored history.
             throw;
         }
